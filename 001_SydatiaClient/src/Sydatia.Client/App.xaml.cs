@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Sydatia.Client;
+
+public partial class App : Application { }

@@ -1,0 +1,3 @@
+namespace Sydatia.Core.Bukvoed;
+
+public enum BKind { Place, Exchange, Pass }

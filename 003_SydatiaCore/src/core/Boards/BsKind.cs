@@ -1,0 +1,3 @@
+namespace Sydatia.Core.Boards;
+
+public enum BsKind { Place, Shoot }

@@ -1,0 +1,3 @@
+namespace Sydatia.Core.Domino;
+
+public enum DKind { Play, Draw, Pass, Next }

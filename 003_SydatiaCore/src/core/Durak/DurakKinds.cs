@@ -1,0 +1,3 @@
+namespace Sydatia.Core.Durak;
+
+public enum MoveKind { Attack, Defend, Take, Pass }

@@ -1,0 +1,3 @@
+namespace Sydatia.Core.Nardy;
+
+public enum NKind { Roll, Move }
