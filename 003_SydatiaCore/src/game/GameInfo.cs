@@ -6,7 +6,8 @@ public sealed record GameInfo(
     Func<string[], Random, IGame, int, IGame> Create,
     string[]? Options = null, (string Name, string[] Items)[]? Settings = null,
     string Group = "cards",
-    bool Bots = true)
+    bool Bots = true,
+    bool Chat = true)
 {
     /// <summary>«4 игрока» / «3–6 игроков» — под кнопкой каталога.</summary>
     public string Players => Max == 1 ? "на одного" : Min == Max ? $"{Min} игрока" : $"{Min}–{Max} игроков";

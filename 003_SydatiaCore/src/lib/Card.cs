@@ -4,6 +4,8 @@ namespace Sydatia.Core;
 
 public readonly record struct Card(int Rank, int Suit)
 {
+    public const int Nine = 9, Ten = 10, Jack = 11, Queen = 12, King = 13, Ace = 14;
+
     static readonly string[] SuitChars = { "♠", "♣", "♦", "♥" };
 
     [JsonIgnore] public bool IsRed => Suit >= 2;

@@ -72,7 +72,7 @@ public abstract class Game<TMove> : IGame where TMove : class
     {
         Finished = true;
         Result = result;
-        for (int i = 0; i < N; i++) Outcomes[i] = winners.Contains(i) ? Outcome.Win : Outcome.Loss;
+        for (int i = 0; i < N; i++) Outcomes[i] = winners.Contains(i) ? Outcome.Win : Outcome.Lose;
     }
 
     protected void Draw(string result)

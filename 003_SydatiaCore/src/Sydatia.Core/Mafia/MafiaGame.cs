@@ -1,23 +1,5 @@
 namespace Sydatia.Core.Mafia;
 
-public enum MPhase
-{
-    Night = 0,
-    Dawn = 1,
-    Day = 2,
-    Lynch = 3,
-    Last = 4,
-    End = 5
-}
-
-public enum MKind
-{
-    Kill,
-    Check,
-    Vote,
-    Ready
-}
-
 public sealed class MafiaMove
 {
     public MKind Kind { get; set; }

@@ -70,8 +70,8 @@ public sealed class PokerView
     public int LevelIn { get; set; }
     public bool RunOut { get; set; }
     public int[] Equity { get; set; } = [];
-    public List<List<Card>> Outs { get; set; } = [];
-    public List<List<Card>> FlushOuts { get; set; } = [];
+    public List<Card>[] Outs { get; set; } = [];
+    public List<Card>[] FlushOuts { get; set; } = [];
     public string?[] HandNames { get; set; } = [];
     public bool[] MyShown { get; set; } = [];
     public bool CanShow { get; set; }

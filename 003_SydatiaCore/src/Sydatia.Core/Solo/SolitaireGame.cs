@@ -33,7 +33,7 @@ public abstract class SolitaireGame : SoloGame<SolMove>
     public List<Card>[] Piles { get; protected set; }
     public int[] Down { get; protected set; }
 
-    protected SolitaireGame(string[] names, string[] kinds, int deal, string? daily) : base(names, daily)
+    protected SolitaireGame(string[] names, string[] kinds, int deal, string? daily = null) : base(names, daily)
     {
         Kinds = kinds;
         Deal = deal;

@@ -26,7 +26,7 @@ public abstract class SoloGame<TMove> : Game<TMove>
     public string? Daily { get; }
     public bool Helped { get; protected set; }
 
-    protected SoloGame(string[] names, string? daily) : base(names) { Daily = daily; }
+    protected SoloGame(string[] names, string? daily = null) : base(names) { Daily = daily; }
 
     public int Secs => start is null ? 0 : (int)((end ?? Now()) - start.Value).TotalSeconds;
 

@@ -1,3 +1,0 @@
-namespace Sydatia.Core.Nardy;
-
-public enum NKind { Roll, Move }
