@@ -4,7 +4,7 @@ namespace Sydatia.Tests.Core;
 
 public class CatalogTests
 {
-    public static TheoryData<string> Ids => new(Games.All.Select(g => g.Id).Except(["bukvoed", "wordday", "anagram", "puzzle"]));
+    public static TheoryData<string> Ids => new(Games.All.Select(g => g.Id));
 
     // Каждая игра каталога создаётся, как это делает сервер, с меньшим и большим числом мест
     // и каждым вариантом, и боты доигрывают её до конца.

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Sydatia.Core;
 
 namespace Sydatia.Tests.Core;
@@ -6,7 +7,7 @@ namespace Sydatia.Tests.Core;
 internal sealed class Table
 {
     public readonly IGame Game;
-    public DateTime Now = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+    public DateTime Now = DateTime.UtcNow;
     private readonly Random rng;
 
     public Table(string id, int players, int option = 0, int seed = 1)
@@ -23,6 +24,13 @@ internal sealed class Table
             case Sydatia.Core.Solo.AnagramGame anagram: anagram.Now = clock; break;
         }
     }
+
+    /// <summary>Ход места seat в JSON, как его шлёт доска клиента; null — принят, иначе текст ошибки.</summary>
+    public string? Move(int seat, object move) =>
+        Game.Move(seat, JsonSerializer.SerializeToElement(move, Protocol.Json));
+
+    /// <summary>Вид партии для места seat, как его получает клиент.</summary>
+    public T View<T>(int seat = 0) => (T)Game.View(seat);
 
     /// <summary>Один шаг цикла ботов для мест humans-и-дальше; false — никто не сходил и таймер ничего не изменил.</summary>
     public bool Step(int from = 0)
