@@ -71,11 +71,11 @@ public sealed class LiarBoard : Board
 
         Draw(pv, newRound);
 
-        if (!s.Finished && v.Phase == LPhase.Play && v.Turn == s.You &&
-            (pv is null || pv.Turn != s.You || pv.Phase != LPhase.Play))
+        if (!s.Finished && v.Phase == LPhase.Bidding && v.Turn == s.You &&
+            (pv is null || pv.Turn != s.You || pv.Phase != LPhase.Bidding))
             Sound.PlayLater(Sfx.YourTurn, 400);
 
-        if (pv != null && v.Phase == LPhase.Reveal && pv.Phase == LPhase.Play)
+        if (pv != null && v.Phase == LPhase.Reveal && pv.Phase == LPhase.Bidding)
         {
             Sound.Play(Sfx.CupLift);                                         // вскрытие — поднимается стакан
             if (v.RoundLoser == s.You) Sound.PlayLater(Sfx.RoundLost, 300);

@@ -121,13 +121,13 @@ public sealed class BattleshipBoard : Board
         }
         if (!MyTurn) return;
         var fresh = Enumerable.Range(0, 100).Where(c => v.Enemy[c] == 0).ToList();
-        if (fresh.Count > 0) Send(new BsMove { Kind = BsKind.Fire, Cell = fresh[rng.Next(fresh.Count)] });
+        if (fresh.Count > 0) Send(new BsMove { Kind = BsKind.Shoot, Cell = fresh[rng.Next(fresh.Count)] });
     }
 
     private void SendFleet()
     {
         sent = true;
-        Send(new BsMove { Kind = BsKind.Lineup, Ships = draft.ToList() });
+        Send(new BsMove { Kind = BsKind.Place, Ships = draft.ToList() });
         Draw();
     }
 
@@ -202,7 +202,7 @@ public sealed class BattleshipBoard : Board
             Win.ShowToast("Сюда уже стреляли");
             return;
         }
-        Send(new BsMove { Kind = BsKind.Fire, Cell = target });
+        Send(new BsMove { Kind = BsKind.Shoot, Cell = target });
     }
 
     // --- Drawing ---

@@ -141,7 +141,7 @@ public sealed class CrocBoard : Board
     public override bool ShowHistory => false;
 
     private bool IDraw
-        => st is { } s && cv is { } v && v.Phase == CPhase.Drawing && v.Drawer == s.You && !s.Finished;
+        => st is { } s && cv is { } v && v.Phase == CPhase.Draw && v.Drawer == s.You && !s.Finished;
 
     public override void Show(StateMsg s, StateMsg? prev)
     {
@@ -160,7 +160,7 @@ public sealed class CrocBoard : Board
             drawing = false;
             sentStrokes = -1;              // every stroke of the old turn is gone
         }
-        if (was is not null && was.Phase != v.Phase && v.Phase == CPhase.Drawing && v.Drawer == s.You)
+        if (was is not null && was.Phase != v.Phase && v.Phase == CPhase.Draw && v.Drawer == s.You)
             Sound.Play(Sfx.YourTurn);
         if (was is not null && v.Chat.Count > 0 && (was.Chat.Count == 0 || was.Chat[^1] != v.Chat[^1])
             && v.Chat[^1].Seat != s.You && !v.Chat[^1].System)
@@ -314,7 +314,7 @@ public sealed class CrocBoard : Board
         // ---- status ----
         bool iDraw = v.Drawer == s.You;
         string drawerName = s.Players[v.Drawer].Name;
-        mask.Text = v.Phase == CPhase.Drawing ? (v.Word is not null ? v.Word.ToUpperInvariant() : v.Mask) : "";
+        mask.Text = v.Phase == CPhase.Draw ? (v.Word is not null ? v.Word.ToUpperInvariant() : v.Mask) : "";
         info.Text = s.Finished ? "Партия окончена"
             : v.Phase == CPhase.Choose ? iDraw ? "Ты рисуешь! Выбери слово" : drawerName + " выбирает слово…"
             : iDraw ? "Рисуй! Буквы и цифры писать нельзя — только картинки"

@@ -100,7 +100,7 @@ public sealed class GridBoard : Board
             Sound.PlayLater(Sfx.YourTurn, 350);
         if (s.Finished && prev is { Finished: false })
             Sound.PlayLater(s.Outcome == Outcome.Win ? Sfx.Victory
-                          : s.Outcome == Outcome.Loss ? Sfx.Defeat : Sfx.Draw, 400);
+                          : s.Outcome == Outcome.Lose ? Sfx.Defeat : Sfx.Draw, 400);
     }
 
     public override void OnError()

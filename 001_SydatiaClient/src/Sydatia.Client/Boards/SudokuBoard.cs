@@ -59,7 +59,7 @@ public sealed class SudokuBoard : SoloBoard
 
     protected override string Status() =>
         v is null ? "" : !St!.Finished ? v.Daily is null ? "Сложность: " + v.Level : "Судоку дня" :
-        St.Outcome == Outcome.Won ? "Решено!" : "Решение показано";
+        St.Outcome == Outcome.Win ? "Решено!" : "Решение показано";
 
     /// <summary>Проверить — подсветить ошибки, подсказка — открыть цифру в выбранной клетке.</summary>
     protected override IEnumerable<Button> Buttons()

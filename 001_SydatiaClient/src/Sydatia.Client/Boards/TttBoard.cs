@@ -45,7 +45,7 @@ public sealed class TttBoard : Board
         if (pv is not null && v.Last != pv.Last) Sound.Play(v.Gravity ? Sfx.Land : Sfx.Tick);
         if (MyTurn && (pv is null || pv.Turn != s.You)) Sound.PlayLater(Sfx.YourTurn, 300);
         if (s.Finished && prev is { Finished: false })
-            Sound.PlayLater(s.Outcome == Outcome.Won ? Sfx.Win : s.Outcome == Outcome.Lost ? Sfx.Lose : Sfx.Draw, 500);
+            Sound.PlayLater(s.Outcome == Outcome.Win ? Sfx.Win : s.Outcome == Outcome.Lose ? Sfx.Lose : Sfx.Draw, 500);
     }
 
     public override void AutoStep(Random rng)

@@ -77,7 +77,7 @@ public abstract class Board : Grid
     public virtual void PauseClick() { }
 
     protected void Send(object move) => Win.SendMove(move);
-    protected static T ViewOf<T>(StateMsg s) => JsonSerializer.Deserialize<T>(s.View, Protocol.Json)!;
+    protected static T ViewOf<T>(StateMsg s) => ((JsonElement)s.View!).Deserialize<T>(Protocol.Json)!;
     protected static Visibility Vis(bool v) => v ? Visibility.Visible : Visibility.Collapsed;
     protected static Brush Hex(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
 

@@ -40,7 +40,7 @@ public sealed class DebercBoard : Board
         state = s; view = ViewOf<DebercView>(s);
         lastTrickButton.Visibility = Vis(view.LastTrick.Count > 0);
         Render();
-        if (prev is not null && !s.Finished && old?.Phase != DebercPhase.Done && view.Phase == DebercPhase.Done)
+        if (prev is not null && !s.Finished && old?.Phase != DebercPhase.DealEnd && view.Phase == DebercPhase.DealEnd)
             ShowDealResult(s.Log);
     }
 
@@ -49,10 +49,10 @@ public sealed class DebercBoard : Board
     string Hint(StateMsg s, DebercView v)
     {
         bool me = s.You == v.Turn;
-        return s.Finished ? "" : v.Phase == DebercPhase.Done ? s.Log : v.Phase switch
+        return s.Finished ? "" : v.Phase == DebercPhase.DealEnd ? s.Log : v.Phase switch
         {
-            DebercPhase.Buy => me ? "Играть в масть вскрышки или пас?" : "Торгуется " + s.Players[v.Turn].Name,
-            DebercPhase.SelectTrump => me ? (v.CanPass ? "Выбери другую масть или пасуй" : "Обязон — выбери козырь")
+            DebercPhase.Upcard => me ? "Играть в масть вскрышки или пас?" : "Торгуется " + s.Players[v.Turn].Name,
+            DebercPhase.Suit => me ? (v.CanPass ? "Выбери другую масть или пасуй" : "Обязон — выбери козырь")
                                           : "Торгуется " + s.Players[v.Turn].Name,
             _ => me ? (v.Trick.Count == 0 ? "Твой заход" : "Твой ход — выбери карту для взятки")
                     : "Ходит " + s.Players[v.Turn].Name
@@ -117,7 +117,7 @@ public sealed class DebercBoard : Board
             put("hand" + c, c, cx + off * o2, meY + 28 - 62 + off * off, off * 4, 1, 200 + j, playable,
                 v.Phase == DebercPhase.Play && v.Turn == s.You && !playable);
         }
-        bool buy = v.Phase is DebercPhase.Buy or DebercPhase.SelectTrump;
+        bool buy = v.Phase is DebercPhase.Upcard or DebercPhase.Suit;
         string tag = $"Сдача {v.Deal} · {(buy ? "Выбор козыря" : $"Козырь {Card.SuitName(v.Trump)} · {s.Players[v.Declarer].Name} играет")}";
         Put(labels, Chip(tag, 14, Theme.Text), cx, cy - (buy ? 118 : 142), 0.5, 0);
 
@@ -170,7 +170,7 @@ public sealed class DebercBoard : Board
             controls.Children.Add(MakeButton(text, (_, _) => Send(new DebercMove { Action = action, Suit = suit }), style));
         if (buy)
         {
-            if (v.Phase == DebercPhase.Buy)
+            if (v.Phase == DebercPhase.Upcard)
                 Add("Играть " + v.Upcard.SuitText, DebercAction.Order, v.Upcard.Suit);
             else
                 foreach (int suit in Enumerable.Range(0, 4).Where(i => i != v.Upcard.Suit))
@@ -178,13 +178,13 @@ public sealed class DebercBoard : Board
             if (v.CanPass) Add("Пас", DebercAction.Pass, style: "Secondary");
         }
         if (v.CanExchange) Add("Поменять семёрку", DebercAction.Exchange, style: "Secondary");
-        if (v.Phase == DebercPhase.Done) Add("Следующая сдача", DebercAction.Next);
+        if (v.Phase == DebercPhase.DealEnd) Add("Следующая сдача", DebercAction.Next);
     }
 
     public override void AutoStep(Random rng)
     {
         if (state is not { } s || s.Finished || view is not { } v || s.You != v.Turn) return;
-        if (v.Phase == DebercPhase.Done) { Send(new DebercMove { Action = DebercAction.Next }); return; }
+        if (v.Phase == DebercPhase.DealEnd) { Send(new DebercMove { Action = DebercAction.Next }); return; }
         if (v.Phase == DebercPhase.Play && v.Legal.Count > 0)
         {
             Send(v.CanExchange
@@ -192,7 +192,7 @@ public sealed class DebercBoard : Board
                 : new DebercMove { Action = DebercAction.Play, Card = v.Legal[rng.Next(v.Legal.Count)] });
             return;
         }
-        if (v.Phase is DebercPhase.Buy or DebercPhase.SelectTrump)
+        if (v.Phase is DebercPhase.Upcard or DebercPhase.Suit)
             Send(v.CanPass
                 ? new DebercMove { Action = DebercAction.Pass }
                 : new DebercMove { Action = DebercAction.Order, Suit = (v.Upcard.Suit + 1) % 4 });

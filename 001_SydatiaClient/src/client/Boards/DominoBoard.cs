@@ -93,7 +93,7 @@ public sealed class DominoBoard : Board
     public override void AutoStep(Random rng)
     {
         if (st is not { Finished: false } || v is null) return;
-        if (v.RoundOver) { Send(new DominoMove { Kind = DKind.Continue }); return; }
+        if (v.RoundOver) { Send(new DominoMove { Kind = DKind.Next }); return; }
         if (!MyTurn) return;
         var plays = v.Hand.Where(t => Fits(v, t)).ToList();
         if (plays.Count == 0) { Send(new DominoMove { Kind = v.Bazaar > 0 ? DKind.Draw : DKind.Pass }); return; }
@@ -316,7 +316,7 @@ public sealed class DominoBoard : Board
             box.Children.Add(HintPlate(res, false));
             res.FontSize = 17;
             res.FontWeight = FontWeights.SemiBold;
-            box.Children.Add(MakeButton("Дальше", (_, _) => Send(new DominoMove { Kind = DKind.Continue })));
+            box.Children.Add(MakeButton("Дальше", (_, _) => Send(new DominoMove { Kind = DKind.Next })));
         }
         else if (!MyTurn) hint = "Ходит " + s.Players[dv.Turn].Name;
         else if (sel != null) hint = "К какому концу? Кликни по светящемуся";

@@ -5,7 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Sydatia.Core;
 using Sydatia.Core.Durak;
-using static Sydatia.Client.Table;
+using static Sydatia.Client.Boards.Table;
 using static Sydatia.Core.Words;
 
 namespace Sydatia.Client.Boards;

@@ -64,7 +64,7 @@ public sealed class GoBoard : Board
         bool wasYourTurn = pv is not null && !prev!.Finished && (pv.Scoring ? !pv.Agreed[Me] : pv.Turn == Me);
         if (yourTurn && !wasYourTurn) Sound.PlayLater(Sfx.YourTurn, 300);
         if (s.Finished && prev is { Finished: false })
-            Sound.PlayLater(s.Outcome == Outcome.Won ? Sfx.Win : s.Outcome == Outcome.Lost ? Sfx.Lose : Sfx.Draw, 500);
+            Sound.PlayLater(s.Outcome == Outcome.Win ? Sfx.Win : s.Outcome == Outcome.Lose ? Sfx.Lose : Sfx.Draw, 500);
     }
 
     public override void OnError() => Draw(null);
@@ -81,7 +81,7 @@ public sealed class GoBoard : Board
             if (gv.Turn != Me) return;
             var free = Enumerable.Range(0, gv.Cells.Length).Where(i => gv.Cells[i] == 0).ToList();
             Send(free.Count >= gv.Cells.Length * 2 / 3
-                ? new GoMove { Kind = GKind.Place, Cell = free[rng.Next(free.Count)] }
+                ? new GoMove { Kind = GKind.Play, Cell = free[rng.Next(free.Count)] }
                 : new GoMove { Kind = GKind.Pass });
         }
     }
@@ -102,12 +102,12 @@ public sealed class GoBoard : Board
         if (i < 0) return;
         if (gv.Scoring)
         {
-            if (gv.Cells[i] != 0) Send(new GoMove { Kind = GKind.ToggleDead, Cell = i });
+            if (gv.Cells[i] != 0) Send(new GoMove { Kind = GKind.Dead, Cell = i });
         }
         else if (MyTurn)
         {
             if (gv.Cells[i] != 0) { Win.ShowToast("Пункт занят"); return; }
-            Send(new GoMove { Kind = GKind.Place, Cell = i });
+            Send(new GoMove { Kind = GKind.Play, Cell = i });
         }
     }
 
@@ -139,8 +139,8 @@ public sealed class GoBoard : Board
             Effect = new DropShadowEffect { BlurRadius = 30, ShadowDepth = 6, Opacity = 0.5 },
             IsHitTestVisible = false
         };
-        SetLeft(wood, ox - boardPx);
-        SetTop(wood, oy - boardPx);
+        Canvas.SetLeft(wood, ox - boardPx);
+        Canvas.SetTop(wood, oy - boardPx);
         layer.Children.Add(wood);
 
         double lt = n == 19 ? 1 : 1.3;
@@ -169,8 +169,8 @@ public sealed class GoBoard : Board
         {
             var mark = new Ellipse { Width = st_ * 0.42, Height = st_ * 0.42,
                 Stroke = gv.Cells[gv.Last] == BlackColor ? Brushes.White : Brushes.Black, StrokeThickness = Math.Max(1.5, S * 0.07), IsHitTestVisible = false };
-            SetLeft(mark, ox + gv.Last % n * S - st_ * 0.21);
-            SetTop(mark, oy + gv.Last / n * S - st_ * 0.21);
+            Canvas.SetLeft(mark, ox + gv.Last % n * S - st_ * 0.21);
+            Canvas.SetTop(mark, oy + gv.Last / n * S - st_ * 0.21);
             layer.Children.Add(mark);
         }
 
@@ -212,8 +212,8 @@ public sealed class GoBoard : Board
     private void Dot(int c, int r, double size, Brush fill, Canvas to)
     {
         var d = new Ellipse { Width = size, Height = size, Fill = fill, IsHitTestVisible = false };
-        SetLeft(d, ox + c * S - size / 2);
-        SetTop(d, oy + r * S - size / 2);
+        Canvas.SetLeft(d, ox + c * S - size / 2);
+        Canvas.SetTop(d, oy + r * S - size / 2);
         to.Children.Add(d);
     }
 
@@ -223,15 +223,15 @@ public sealed class GoBoard : Board
         double d = S * 0.94;
         double cx = ox + i % n * S - d / 2, cy = oy + i / n * S - d / 2;
         var shadow = new Ellipse { Width = d, Height = d, Fill = Shade, Opacity = opacity, IsHitTestVisible = false };
-        SetLeft(shadow, cx + S * 0.05);
-        SetTop(shadow, cy + S * 0.07);
+        Canvas.SetLeft(shadow, cx + S * 0.05);
+        Canvas.SetTop(shadow, cy + S * 0.07);
         var stone = new Ellipse
         {
             Width = d, Height = d, Fill = color == BlackColor ? BlackStone : WhiteStone, Opacity = opacity,
             IsHitTestVisible = false, Stroke = color == BlackColor ? null : Hex("#40000000"), StrokeThickness = 0.8
         };
-        SetLeft(stone, cx);
-        SetTop(stone, cy);
+        Canvas.SetLeft(stone, cx);
+        Canvas.SetTop(stone, cy);
         if (opacity >= 1) layer.Children.Add(shadow);
         layer.Children.Add(stone);
         if (fresh)
@@ -250,8 +250,8 @@ public sealed class GoBoard : Board
         int n = v.Size;
         double d = S * 0.94;
         var stone = new Ellipse { Width = d, Height = d, Fill = color == BlackColor ? BlackStone : WhiteStone, Opacity = 0, IsHitTestVisible = false };
-        SetLeft(stone, ox + i % n * S - d / 2);
-        SetTop(stone, oy + i / n * S - d / 2);
+        Canvas.SetLeft(stone, ox + i % n * S - d / 2);
+        Canvas.SetTop(stone, oy + i / n * S - d / 2);
         stone.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(350)) { BeginTime = TimeSpan.FromMilliseconds(120) });
         layer.Children.Add(stone);
     }
@@ -261,8 +261,8 @@ public sealed class GoBoard : Board
         int n = v.Size;
         double d = S * 0.34;
         var s = new Rectangle { Width = d, Height = d, Fill = fill, Stroke = Hex("#60000000"), StrokeThickness = 0.8, IsHitTestVisible = false };
-        SetLeft(s, ox + i % n * S - d / 2);
-        SetTop(s, oy + i / n * S - d / 2);
+        Canvas.SetLeft(s, ox + i % n * S - d / 2);
+        Canvas.SetTop(s, oy + i / n * S - d / 2);
         layer.Children.Add(s);
     }
 }

@@ -49,7 +49,7 @@ public sealed class MafiaBoard : Board
     int Left => mv is { Left: > 0 } ? Math.Max(0, (int)Math.Ceiling((deadline - DateTime.UtcNow).TotalSeconds)) : 0;
 
     public override bool ShowHistory => true;
-    public override string FinishTitle(StateMsg s) => s.Outcome == Outcome.B ? "Твоя команда выиграла!" : "Твоя команда проиграла";
+    public override string FinishTitle(StateMsg s) => s.Outcome == Outcome.Win ? "Твоя команда выиграла!" : "Твоя команда проиграла";
 
     public override void Show(StateMsg s, StateMsg? prev)
     {
@@ -69,7 +69,7 @@ public sealed class MafiaBoard : Board
         // Кто-то выбыл.
         if (pv is not null && pv.Alive.Count(x => x) > v.Alive.Count(x => x)) Sound.Play(Sfx.RoundLost);
         if (s.Finished && prev is { Finished: false })
-            Sound.Play(s.Outcome == Outcome.B ? Sfx.Win : Sfx.Lose);
+            Sound.Play(s.Outcome == Outcome.Win ? Sfx.Win : Sfx.Lose);
         Draw();
     }
 
@@ -93,7 +93,7 @@ public sealed class MafiaBoard : Board
                 }
                 if (v.Action is not null && v.MyTarget < 0)
                 {
-                    Send(new MafiaMove { Kind = MKind.Night, Target = target });
+                    Send(new MafiaMove { Kind = MKind.Act, Target = target });
                     break;
                 }
                 break;
@@ -262,7 +262,7 @@ public sealed class MafiaBoard : Board
                     return "Выбор сделан — ждём остальных";
                 // Извещение ведущего, как за настольной ширмой.
                 return MafiaGame.IsMafia(v.Me) ? "Мафия выбирает жертву: договоритесь, иначе решает дон" + (v.NeedCheck ? ". Дон ещё ищет комиссара" : "")
-                    : v.Me == Role.Sheriff ? "Кого проверить? Узнаешь, мафия ли он"
+                    : v.Me == Role.Commissar ? "Кого проверить? Узнаешь, мафия ли он"
                     : $"Кого {v.Action}?";
             case MPhase.Day:
                 return v.Ready[s.You] ? "Ждём, когда все будут готовы голосовать" : "Обсуждайте голосом. Готов — жми кнопку";
@@ -278,7 +278,7 @@ public sealed class MafiaBoard : Board
             bool self = i == me;
             if (v.Action is not null && (!self || v.Me == Role.Don) &&
                 !(MafiaGame.IsMafia(v.Me) && v.Roles[i] is Role x && MafiaGame.IsMafia(x)))
-                yield return Move(Cap(v.Action), new MafiaMove { Kind = MKind.Night, Target = i }, v.MyTarget == i);
+                yield return Move(Cap(v.Action), new MafiaMove { Kind = MKind.Act, Target = i }, v.MyTarget == i);
             if (v.NeedCheck && !self && !v.Checks.ContainsKey(i))
                 yield return Move("Проверить", new MafiaMove { Kind = MKind.Check, Target = i }, v.MyCheck == i);
         }

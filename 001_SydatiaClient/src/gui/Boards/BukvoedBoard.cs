@@ -263,7 +263,7 @@ public sealed class BukvoedBoard : Board
         {
             if (swapMode)
             {
-                var b = MakeButton($"Сдать {swap.Count}", (_, _) => Send(new BukvoedMove { Kind = BKind.Swap, Swap = new string(swap.Select(i => v.Rack[i]).ToArray()) }));
+                var b = MakeButton($"Сдать {swap.Count}", (_, _) => Send(new BukvoedMove { Kind = BKind.Exchange, Swap = new string(swap.Select(i => v.Rack[i]).ToArray()) }));
                 b.IsEnabled = swap.Count > 0;
                 buttons.Children.Add(b);
                 buttons.Children.Add(MakeButton("Отмена", (_, _) => { swapMode = false; swap.Clear(); Draw(); }, "Secondary"));

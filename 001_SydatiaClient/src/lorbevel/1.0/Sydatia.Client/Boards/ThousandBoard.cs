@@ -70,12 +70,12 @@ public sealed class ThousandBoard : Board
         var view = ViewOf<ThousandView>(s);
         var ps = prev is null ? null : sv;
         st = s; sv = view;
-        if (ps is not null && ps.Phase == TPhase.Auction && view.Deal == ps.Deal)
+        if (ps is not null && ps.Phase == TPhase.Bidding && view.Deal == ps.Deal)
             if (view.Passed.Count(p => p) > ps.Passed.Count(p => p)) Sound.Play(Sfx.Check);
         lastTrickButton.Visibility = Vis(view.LastTrick.Count > 0);
         if (ps == null || ps.Phase != view.Phase || ps.Deal != view.Deal)
-            myBid = view.Phase == TPhase.Declare ? view.Bid : view.Bid + 5;
-        myBid = Math.Max(myBid, view.Phase == TPhase.Declare ? view.Bid : view.Bid + 5);
+            myBid = view.Phase == TPhase.Contract ? view.Bid : view.Bid + 5;
+        myBid = Math.Max(myBid, view.Phase == TPhase.Contract ? view.Bid : view.Bid + 5);
         if (selected is { } c && !view.Hand.Contains(c)) selected = null;
         Render(s, view, prev, ps);
         RenderControls(s, view);
@@ -108,18 +108,18 @@ public sealed class ThousandBoard : Board
         if (v.Phase == TPhase.Play && sweepingCards > 0) return;    // взятку ещё собирают — прыгать рано
         switch (v.Phase)
         {
-            case TPhase.Auction:
+            case TPhase.Bidding:
                 if (rng.Next(3) == 0 && v.Bid < 140) Send(new ThousandMove { Kind = TKind.Bid, Value = v.Bid + 5 });
                 else Send(new ThousandMove { Kind = TKind.Pass });
                 break;
-            case TPhase.Discard:
+            case TPhase.Giving:
             {
                 int to = Enumerable.Range(0, 3).First(q => q != s.You && !v.Got[q]);
-                Send(new ThousandMove { Kind = TKind.Discard, Card = v.Hand[rng.Next(v.Hand.Count)], To = to });
+                Send(new ThousandMove { Kind = TKind.Give, Card = v.Hand[rng.Next(v.Hand.Count)], To = to });
                 break;
             }
-            case TPhase.Declare:
-                Send(new ThousandMove { Kind = TKind.Declare, Value = v.Bid });
+            case TPhase.Contract:
+                Send(new ThousandMove { Kind = TKind.Contract, Value = v.Bid });
                 break;
             default:
                 if (v.Legal.Count > 0) PlayCard(v.Legal[rng.Next(v.Legal.Count)]);
@@ -139,14 +139,14 @@ public sealed class ThousandBoard : Board
     {
         if (st is not { Finished: false } s || sv is not { } v || v.Turn != s.You || pt.Y > handTop) { Snap(); return; }
         if (v.Phase == TPhase.Play && v.Legal.Contains(c)) { PlayCard(c); return; }
-        if (v.Phase == TPhase.Discard)
+        if (v.Phase == TPhase.Giving)
         {
             int to = Enumerable.Range(0, 3).Where(j => j != s.You && !v.Got[j])
                 .OrderBy(j => (seats[j] - pt).Length).DefaultIfEmpty(-1).First();
             if (to >= 0)
             {
                 selected = null;
-                Send(new ThousandMove { Kind = TKind.Discard, Card = c, To = to });
+                Send(new ThousandMove { Kind = TKind.Give, Card = c, To = to });
                 return;
             }
         }
@@ -157,7 +157,7 @@ public sealed class ThousandBoard : Board
     {
         if (st == null || sv == null || sv.Turn != st.You) return;
         if (sv.Phase == TPhase.Play) PlayCard(c);
-        else if (sv.Phase == TPhase.Discard) { selected = selected == c ? null : c; Snap(); }
+        else if (sv.Phase == TPhase.Giving) { selected = selected == c ? null : c; Snap(); }
     }
 
     private Point[] Seats(StateMsg s, double W, double H)
@@ -232,7 +232,7 @@ public sealed class ThousandBoard : Board
             want[Key(t.Card)] = new Target(q.X, q.Y, Jitter(t.Card, 6), TrickScale, 100 + i, true, t.Card);
         }
         // Прикуп во время торговли — 3 карты рубашкой в центре
-        if (v.Phase == TPhase.Auction)
+        if (v.Phase == TPhase.Bidding)
             for (int j = 0; j < 3; j++) want["pk" + j] = new Target(tc.X + (j - 1) * 34, tc.Y - 20, (j - 1) * 6, 0.8, 10 + j, false, null);
         bool selfTurn = !s.Finished && v.Turn == s.You;
         bool cardPlay = v.Phase == TPhase.Play && selfTurn;
@@ -246,7 +246,7 @@ public sealed class ThousandBoard : Board
             want[Key(c)] = new Target(W / 2 + o * pitch, hold[s.You].Y + Math.Min(o * o * 1.2, 40), o * Math.Min(3.5, 30.0 / n), 1.0, 200 + j, true, c)
             {
                 Click = () => HandClick(c), Drop = pt => DropCard(c, pt),
-                Hover = cardPlay ? (!lockHand && v.Legal.Contains(c)) : (selfTurn && v.Phase == TPhase.Discard),
+                Hover = cardPlay ? (!lockHand && v.Legal.Contains(c)) : (selfTurn && v.Phase == TPhase.Giving),
                 Dim = cardPlay && !v.Legal.Contains(c),
                 Glow = cardPlay && v.MarriageCards.Contains(c) || (v.Prikup != null && v.Prikup.Contains(c) && v.Declarer == s.You && selected == null),
                 Selected = selected is { } sel && sel == c
@@ -327,7 +327,7 @@ public sealed class ThousandBoard : Board
                 else
                 {
                     var orig = v.Trick.Concat(sweeping ? v.LastTrick : new List<TrickCard>()).FirstOrDefault(x => x.Card == t.Card);
-                    var from = orig != null ? hold[orig.Seat] : mine && v.Phase == TPhase.Discard && v.Declarer == s.You ? tc : mine ? hold[v.Declarer] : k.StartsWith('o') && p != null && p.Phase == TPhase.Discard ? hold[v.Declarer] : new Point(t.X, t.Y);
+                    var from = orig != null ? hold[orig.Seat] : mine && v.Phase == TPhase.Giving && v.Declarer == s.You ? tc : mine ? hold[v.Declarer] : k.StartsWith('o') && p != null && p.Phase == TPhase.Giving ? hold[v.Declarer] : new Point(t.X, t.Y);
                     sp.Place(from.X, from.Y, 0, k.StartsWith('o') || (orig != null && orig.Seat != s.You) ? OppScale : 1.0);
                     if (orig != null && orig != justMine) Sound.PlayLater(Sfx.CardPlace, 300);   // карта встаёт на стол
                     if (mine && !sp.FaceUp) sp.FlipTo(true, 100, 110);   // прикуп к себе — из рубашки
@@ -437,7 +437,7 @@ public sealed class ThousandBoard : Board
                 trumpPlate.BeginAnimation(OpacityProperty, new DoubleAnimationUsingKeyFrames
                 { KeyFrames = { new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)), new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MarriageDropMs))) }, FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop });
         }
-        string head = v.Phase != TPhase.Auction
+        string head = v.Phase != TPhase.Bidding
             ? $"{s.Players[v.Declarer].Name} играет {(v.Phase == TPhase.Play ? v.Contract : v.Bid)}"
             : $"Торговля: {v.Bid} у {s.Players[v.Bidder].Name}";
         Put(UiLayer, Plate(head, "#FFE3A3", 13), center.X, center.Y - 106, 0.5, 0);
@@ -475,26 +475,26 @@ public sealed class ThousandBoard : Board
         string hint;
         if (s.Finished) hint = "";
         else if (!myTurn)
-            hint = v.Phase switch { TPhase.Auction => "Торгуется " + turnName, TPhase.Discard => turnName + " смотрит прикуп и раздаёт по карте", TPhase.Declare => turnName + " решает, сколько играть", _ => "Ходит " + turnName };
+            hint = v.Phase switch { TPhase.Bidding => "Торгуется " + turnName, TPhase.Giving => turnName + " смотрит прикуп и раздаёт по карте", TPhase.Contract => turnName + " решает, сколько играть", _ => "Ходит " + turnName };
         else if (v.Phase == TPhase.Play && sweepingCards > 0) { hint = "Собираем взятку…"; myTurn = false; }
         else switch (v.Phase)
         {
-            case TPhase.Auction:
+            case TPhase.Bidding:
                 hint = $"Торговля: сейчас {v.Bid}. Поднимешь?";
                 AddStepper(v.Bid + 5);
                 Buttons.Children.Add(MakeButton($"Ставлю {myBid}", (_, _) => Send(new ThousandMove { Kind = TKind.Bid, Value = myBid })));
                 Buttons.Children.Add(MakeButton("Пас", (_, _) => Send(new ThousandMove { Kind = TKind.Pass }), "Secondary"));
                 break;
-            case TPhase.Discard:
+            case TPhase.Giving:
                 hint = selected != null ? "Кому отдать эту карту?" : "Прикуп твой! Перетащи карту на соперника или выбери её";
                 if (selected is { } c)
                     for (int j = 0; j < 3; j++) if (j != s.You && !v.Got[j])
-                        { int to = j; Buttons.Children.Add(MakeButton("→ " + s.Players[j].Name, (_, _) => { selected = null; Send(new ThousandMove { Kind = TKind.Discard, Card = c, To = to }); })); }
+                        { int to = j; Buttons.Children.Add(MakeButton("→ " + s.Players[j].Name, (_, _) => { selected = null; Send(new ThousandMove { Kind = TKind.Give, Card = c, To = to }); })); }
                 break;
-            case TPhase.Declare:
+            case TPhase.Contract:
                 hint = $"Сколько играешь? Не меньше {v.Bid}";
                 AddStepper(v.Bid);
-                Buttons.Children.Add(MakeButton($"Играю {myBid}", (_, _) => Send(new ThousandMove { Kind = TKind.Declare, Value = myBid })));
+                Buttons.Children.Add(MakeButton($"Играю {myBid}", (_, _) => Send(new ThousandMove { Kind = TKind.Contract, Value = myBid })));
                 break;
             default:
                 hint = v.Trick.Count > 0

@@ -99,27 +99,27 @@ namespace Sydatia.Client.Boards
 
         void Snap() { if (st is not null && sv is not null) { Render(st, sv, st, sv); RenderControls(st, sv); } }
 
-        bool MyDiscard => st is not null && sv is { Phase: PPhase.Сброс, Declarer: var d } && d == st.You && !st.Finished;
+        bool MyDiscard => st is not null && sv is { Phase: PPhase.Discard, Declarer: var d } && d == st.You && !st.Finished;
 
         public override void AutoStep(Random rng)
         {
             StateMsg? a = st;
             if (a == null || a.Finished || sv is not PrefView v) return;
-            if (v.Control >= 0 && v.Legal.Count > 0) { Send(new PrefMove { Kind = PKind.Ход, Card = v.Legal[rng.Next(v.Legal.Count)] }); return; }
+            if (v.Control >= 0 && v.Legal.Count > 0) { Send(new PrefMove { Kind = PKind.Play, Card = v.Legal[rng.Next(v.Legal.Count)] }); return; }
             if (v.Turn != a.You) return;
             switch (v.Phase)
             {
-                case PPhase.Торги: Send(rng.Next(3) == 0 && v.Bids.Count > 0 && v.Bids[0] < 5 ? new PrefMove { Kind = PKind.Торговать, Value = v.Bids[0] } : new PrefMove { Kind = PKind.Пас }); break;
-                case PPhase.Сброс: Send(new PrefMove { Kind = PKind.Сбросить, Value = v.Bids[0], Cards = v.Hand.Take(2).ToList() }); break;
-                case PPhase.Висты: Send(new PrefMove { Kind = v.ChooseOpen ? (rng.Next(2) == 0 ? PKind.Открыто : PKind.Закрыто) : (rng.Next(2) == 0 ? PKind.Вист : PKind.Пас) }); break;
+                case PPhase.Bidding: Send(rng.Next(3) == 0 && v.Bids.Count > 0 && v.Bids[0] < 5 ? new PrefMove { Kind = PKind.Bid, Value = v.Bids[0] } : new PrefMove { Kind = PKind.Pass }); break;
+                case PPhase.Discard: Send(new PrefMove { Kind = PKind.Discard, Value = v.Bids[0], Cards = v.Hand.Take(2).ToList() }); break;
+                case PPhase.Whist: Send(new PrefMove { Kind = v.ChooseOpen ? (rng.Next(2) == 0 ? PKind.Open : PKind.Closed) : (rng.Next(2) == 0 ? PKind.Whist : PKind.Pass) }); break;
             }
         }
 
         void CardClick(Card c)
         {
             if (st == null || sv == null) return;
-            if (sv.Phase == PPhase.ИграРасклада && sv.Control >= 0)
-                Send(new PrefMove { Kind = PKind.Ход, Card = c });
+            if (sv.Phase == PPhase.Play && sv.Control >= 0)
+                Send(new PrefMove { Kind = PKind.Play, Card = c });
             else if (MyDiscard)
             {
                 if (!picked.Remove(c)) { if (picked.Count == 2) picked.RemoveAt(0); picked.Add(c); }
@@ -142,7 +142,7 @@ namespace Sydatia.Client.Boards
         Point TrickPos(StateMsg s, int seat, double W, double H)
         {
             var c = new Point(W / 2, H * 0.42);
-            return (seat - s.You + 3) % 3 switch
+            return ((seat - s.You + 3) % 3) switch
             {
                 0 => c + new Vector(0, 46),
                 1 => c + new Vector(-62, -14),
@@ -189,11 +189,11 @@ namespace Sydatia.Client.Boards
                 tgt[Key(t.Card)] = new(dst.X, dst.Y, Jitter(t.Card, 6), TrickScale, 100 + i, true, t.Card);
             }
             bool mine = MyDiscard;
-            if (v.Phase == PPhase.Торги)
+            if (v.Phase == PPhase.Bidding)
                 for (int i = 0; i < 2; i++) tgt[$"pk{i}"] = new(center.X + (i - 0.5) * 44, auctionY, (i - 0.5) * 8, 1, 10 + i, false, null);
             if (v.Prikup is not null && !mine)
             {
-                bool dim = v.Phase == PPhase.ИграРасклада;
+                bool dim = v.Phase == PPhase.Play;
                 for (int i = 0; i < v.Prikup.Count; i++)
                 {
                     var c = v.Prikup[i];
@@ -358,10 +358,10 @@ namespace Sydatia.Client.Boards
             }
             RenderUi(s, v, seat, center, auctionY);
 
-            bool act = !s.Finished && (v.Control >= 0 || v.Turn == s.You && v.Phase != PPhase.ИграРасклада);
-            bool prevAct = ps is not null && p is not null && !ps.Finished && (p.Control >= 0 || p.Turn == ps.You && p.Phase != PPhase.ИграРасклада);
+            bool act = !s.Finished && (v.Control >= 0 || v.Turn == s.You && v.Phase != PPhase.Play);
+            bool prevAct = ps is not null && p is not null && !ps.Finished && (p.Control >= 0 || p.Turn == ps.You && p.Phase != PPhase.Play);
             if (act && !prevAct) Sound.PlayLater(Sfx.YourTurn, Math.Max(0, turn - 200) + (lastRun ? 900 : 0));
-            if (s.Finished && ps is not null && !ps.Finished) Sound.PlayLater(s.Outcome == Outcome.Победа ? Sfx.Win : Sfx.Lose, turn);
+            if (s.Finished && ps is not null && !ps.Finished) Sound.PlayLater(s.Outcome == Outcome.Win ? Sfx.Win : Sfx.Lose, turn);
         }
 
         static double Jitter(Card c, double amp) => ((c.Rank * 37 + c.Suit * 101) % 21 - 10) / 10.0 * amp;
@@ -372,17 +372,17 @@ namespace Sydatia.Client.Boards
             for (int j = 0; j < 3; j++) Put(UiLayer, SeatBox(s.Players[j], j == s.You, true), seat[j].X, seat[j].Y);
             string head = v.Phase switch
             {
-                PPhase.Торги => v.Bid >= 0 ? $"Торговля: {PrefGame.BidName(v.Bid)} у {s.Players[v.Bidder].Name}" : "Торговля",
-                PPhase.Сброс => $"{s.Players[v.Declarer].Name} берёт прикуп · заявка {PrefGame.BidName(v.Bid)}",
-                PPhase.Висты => $"{s.Players[v.Declarer].Name} играет {PrefGame.BidName(v.Contract)} · вист?",
+                PPhase.Bidding => v.Bid >= 0 ? $"Торговля: {PrefGame.BidName(v.Bid)} у {s.Players[v.Bidder].Name}" : "Торговля",
+                PPhase.Discard => $"{s.Players[v.Declarer].Name} берёт прикуп · заявка {PrefGame.BidName(v.Bid)}",
+                PPhase.Whist => $"{s.Players[v.Declarer].Name} играет {PrefGame.BidName(v.Contract)} · вист?",
                 _ => v.Raspasy
                     ? "Распасы" + (v.RaspMult > 1 ? $" ×{v.RaspMult}" : "") + " · не бери взяток"
                     : s.Players[v.Declarer].Name + " играет " + PrefGame.BidName(v.Contract) + (v.OpenWhist ? " · вист в открытую" : ""),
             };
-            Put(UiLayer, Chip(head, 13, Theme.Text), center.X, v.Phase == PPhase.Торги ? auctionY - 92 : center.Y - 165);
-            if (v.Phase == PPhase.ИграРасклада && v.LeadSuit >= 0 && v.Trick.Count == 0 && v.Raspasy)
+            Put(UiLayer, Chip(head, 13, Theme.Text), center.X, v.Phase == PPhase.Bidding ? auctionY - 92 : center.Y - 165);
+            if (v.Phase == PPhase.Play && v.LeadSuit >= 0 && v.Trick.Count == 0 && v.Raspasy)
                 Put(UiLayer, Chip("масть взятки " + Card.SuitName(v.LeadSuit), 13, v.LeadSuit >= 2 ? Hex("#FF8A8A") : Theme.Text), center.X, center.Y - 80);
-            if (v.Prikup is not null && v.Phase == PPhase.Сброс && !MyDiscard)
+            if (v.Prikup is not null && v.Phase == PPhase.Discard && !MyDiscard)
                 Put(UiLayer, Chip("прикуп", 12, null), center.X, center.Y + 56);
 
             if (!sheetOpen) return;
@@ -458,24 +458,24 @@ namespace Sydatia.Client.Boards
         void RenderControls(StateMsg s, PrefView v)
         {
             Buttons.Children.Clear();
-            bool humanAct = !s.Finished && v.Turn == s.You && v.Phase != PPhase.ИграРасклада;
+            bool humanAct = !s.Finished && v.Turn == s.You && v.Phase != PPhase.Play;
             string turn = s.Players[v.Turn].Name;
             string hint = s.Finished ? "" : v.Phase switch
             {
-                PPhase.ИграРасклада => v.Control < 0 ? "Ходит " + turn
+                PPhase.Play => v.Control < 0 ? "Ходит " + turn
                     : v.Control != s.You ? "Ходи за " + s.Players[v.Control].Name + " — его карты открыты"
                     : v.Raspasy ? "Твой ход. Распасы — старайся не брать взяток"
                     : v.Trick.Count > 0 ? "Твой ход — в масть, нет масти — козырем" : "Твой заход",
                 _ when !humanAct => v.Phase switch
                 {
-                    PPhase.Торги => "Торгуется " + turn,
-                    PPhase.Сброс => turn + " смотрит прикуп и сносит",
+                    PPhase.Bidding => "Торгуется " + turn,
+                    PPhase.Discard => turn + " смотрит прикуп и сносит",
                     _ => turn + " решает: вист или пас",
                 },
-                PPhase.Торги => v.Bid < 0
+                PPhase.Bidding => v.Bid < 0
                     ? "Твоя заявка: от 6♠ и выше, или пас"
                     : "Сейчас " + PrefGame.BidName(v.Bid) + ". Перебьёшь?",
-                PPhase.Сброс => picked.Count < 2
+                PPhase.Discard => picked.Count < 2
                     ? $"Прикуп твой! Выбери две карты в снос ({picked.Count}/2)"
                     : "Что играешь?",
                 _ => v.ChooseOpen
@@ -484,28 +484,28 @@ namespace Sydatia.Client.Boards
             };
             switch (v.Phase)
             {
-                case PPhase.Торги when humanAct:
-                    BidGrid(v.Bids, PrefGame.BidName, b => Send(new PrefMove { Kind = PKind.Торговать, Value = b }),
-                        MakeButton("Пас", (_, _) => Send(new PrefMove { Kind = PKind.Пас }), null));
+                case PPhase.Bidding when humanAct:
+                    BidGrid(v.Bids, PrefGame.BidName, b => Send(new PrefMove { Kind = PKind.Bid, Value = b }),
+                        MakeButton("Пас", (_, _) => Send(new PrefMove { Kind = PKind.Pass }), null));
                     break;
-                case PPhase.Сброс when humanAct:
+                case PPhase.Discard when humanAct:
                     if (picked.Count == 2)
                     {
                         var cards = picked.ToList();
-                        BidGrid(v.Bids, b => PrefGame.BidName(b), b => { picked.Clear(); Send(new PrefMove { Kind = PKind.Сбросить, Value = b, Cards = cards }); });
+                        BidGrid(v.Bids, b => PrefGame.BidName(b), b => { picked.Clear(); Send(new PrefMove { Kind = PKind.Discard, Value = b, Cards = cards }); });
                     }
                     break;
-                case PPhase.Висты when humanAct && v.ChooseOpen:
+                case PPhase.Whist when humanAct && v.ChooseOpen:
                     Buttons.Children.Add(Row(
-                        MakeButton("В открытую", (_, _) => Send(new PrefMove { Kind = PKind.Открыто }), null),
-                        MakeButton("В закрытую", (_, _) => Send(new PrefMove { Kind = PKind.Закрыто }), "Secondary")));
+                        MakeButton("В открытую", (_, _) => Send(new PrefMove { Kind = PKind.Open }), null),
+                        MakeButton("В закрытую", (_, _) => Send(new PrefMove { Kind = PKind.Closed }), "Secondary")));
                     break;
-                case PPhase.Висты when humanAct:
+                case PPhase.Whist when humanAct:
                     var w = Row(
-                        MakeButton("Вист", (_, _) => Send(new PrefMove { Kind = PKind.Вист }), null),
-                        MakeButton("Пас", (_, _) => Send(new PrefMove { Kind = PKind.Пас }), "Secondary"));
+                        MakeButton("Вист", (_, _) => Send(new PrefMove { Kind = PKind.Whist }), null),
+                        MakeButton("Пас", (_, _) => Send(new PrefMove { Kind = PKind.Pass }), "Secondary"));
                     if (v.CanHalf)
-                        w.Children.Add(MakeButton("Полвиста", (_, _) => Send(new PrefMove { Kind = PKind.Полвиста }), "Secondary"));
+                        w.Children.Add(MakeButton("Полвиста", (_, _) => Send(new PrefMove { Kind = PKind.HalfWhist }), "Secondary"));
                     Buttons.Children.Add(w);
                     break;
             }
