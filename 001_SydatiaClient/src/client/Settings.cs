@@ -6,6 +6,7 @@ namespace Sydatia.Client;
 internal sealed class Settings
 {
     public string Name { get; set; } = "";
+    public string Host { get; set; } = "localhost";
     public bool Muted { get; set; }
     public double Volume { get; set; } = 0.7;
     public bool MusicMuted { get; set; }

@@ -180,7 +180,7 @@ public abstract class Board : Grid
     protected static bool MyTurn(StateMsg s) => s.Players[s.You].Info?.Active ?? false;
 
     /// Кнопка с подписью, обработчиком и, по желанию, стилем из ресурсов приложения.
-    protected static Button MakeButton(string text, RoutedEventHandler click, string? style = null)
+    protected internal static Button MakeButton(string text, RoutedEventHandler click, string? style = null)
     {
         Button b = new() { Content = text };
         if (style != null) b.Style = (Style)Application.Current.FindResource(style);
