@@ -26,8 +26,11 @@ internal sealed class Table
     }
 
     /// <summary>Ход места seat в JSON, как его шлёт доска клиента; null — принят, иначе текст ошибки.</summary>
-    public string? Move(int seat, object move) =>
-        Game.Move(seat, JsonSerializer.SerializeToElement(move, Protocol.Json));
+    public string? Move(int seat, object move) => Send(Game, seat, move);
+
+    /// <summary>Ход в JSON для партии, собранной без каталога (позиция для проверки правила).</summary>
+    public static string? Send(IGame game, int seat, object move) =>
+        game.Move(seat, JsonSerializer.SerializeToElement(move, Protocol.Json));
 
     /// <summary>Вид партии для места seat, как его получает клиент.</summary>
     public T View<T>(int seat = 0) => (T)Game.View(seat);
