@@ -27,4 +27,19 @@ public class CatalogTests
                 }
             }
     }
+
+    // Номер варианта — число со смешанным основанием: WithChoice меняет одну настройку, не трогая прочие.
+    [Fact]
+    public void OptionNumberHoldsEverySettingIndependently()
+    {
+        var poker = Games.Find("poker")!;
+        Assert.Equal(3 * 4 * 4 * 2 * 2, poker.OptionCount);
+        var option = poker.WithChoice(poker.WithChoice(0, 2, 3), 4, 1);
+        Assert.Equal([0, 0, 3, 0, 1], poker.Choices(option));
+        var changed = poker.WithChoice(option, 2, 1);
+        Assert.Equal([0, 0, 1, 0, 1], poker.Choices(changed));
+        Assert.Equal(Enumerable.Range(0, poker.OptionCount), Enumerable.Range(0, poker.OptionCount)
+            .Select(o => poker.Choices(o).Select((c, k) => (c, k)).Aggregate(0, (n, x) => poker.WithChoice(n, x.k, x.c))));
+        Assert.Equal(3, Games.Find("go")!.OptionCount);
+    }
 }
