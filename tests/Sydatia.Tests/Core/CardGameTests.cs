@@ -117,6 +117,20 @@ public class CardGameTests
         Assert.Equal(9, view.Hand.Count);
     }
 
+    // Очки деберца: колода из 32 карт даёт 152 при любом козыре (валет 20, девятка 14),
+    // комбинации — подряд в масти, берц по четыре, терц по три.
+    [Fact]
+    public void DebercCardPointsAndSequences()
+    {
+        var deck = Card.Deck(7, new Random(1));
+        Assert.All(Enumerable.Range(0, 4), trump => Assert.Equal(152, deck.Sum(c => DebercGame.CardPoints(c, trump))));
+        Assert.Equal((20, 2, 14, 0), (DebercGame.CardPoints(new Card(11, 1), 1), DebercGame.CardPoints(new Card(11, 2), 1),
+            DebercGame.CardPoints(new Card(9, 1), 1), DebercGame.CardPoints(new Card(9, 2), 1)));
+        var hand = new[] { 7, 8, 9, 11, 12, 13, 14 }.Select(r => new Card(r, 0)).Append(new Card(10, 3));
+        var found = DebercGame.FindSequences(hand);
+        Assert.Equal([[11, 12, 13, 14], [7, 8, 9]], found.Select(seq => seq.Select(c => c.Rank).ToArray()));
+    }
+
     [Fact]
     public void PokerCallRaiseAndRefusedFoldAndStackFollowsTheSetting()
     {
