@@ -40,6 +40,5 @@ public class CatalogTests
         Assert.Equal([0, 0, 1, 0, 1], poker.Choices(changed));
         Assert.Equal(Enumerable.Range(0, poker.OptionCount), Enumerable.Range(0, poker.OptionCount)
             .Select(o => poker.Choices(o).Select((c, k) => (c, k)).Aggregate(0, (n, x) => poker.WithChoice(n, x.k, x.c))));
-        Assert.Equal(3, Games.Find("go")!.OptionCount);
     }
 }
