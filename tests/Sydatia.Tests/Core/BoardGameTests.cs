@@ -36,6 +36,25 @@ public class BoardGameTests
             Assert.Equal(giveaway ? Outcome.Lose : Outcome.Win, g.OutcomeOf(0));
         }
         Assert.True(((CheckersGame)new Table("checkers", 2, 1).Game).Giveaway);
+
+        // 29 ходов дамками, затем тихий ход шашки в дамки обнуляет счёт: ничья лишь через 30 новых ходов дамками.
+        cells = new int[64];
+        cells[Sq("c1")] = 2; cells[Sq("a7")] = 1; cells[Sq("f8")] = -2;
+        var quiet = new CheckersGame(cells, 1);
+        string white = "c1", black = "f8";
+        void Shuffle(int plies)
+        {
+            for (var i = 0; i < plies; i++)
+                if (quiet.Turn == 1) Assert.Null(Table.Send(quiet, 1, M(black, black = black == "f8" ? "e7" : "f8")));
+                else Assert.Null(Table.Send(quiet, 0, M(white, white = white == "c1" ? "d2" : "c1")));
+        }
+        Shuffle(29);
+        Assert.Null(Table.Send(quiet, 0, M("a7", "b8")));
+        Assert.Equal(2, quiet.Cells[Sq("b8")]);
+        Shuffle(29);
+        Assert.False(quiet.Finished);
+        Shuffle(1);
+        Assert.Equal(Outcome.Draw, quiet.OutcomeOf(0));
     }
 
     [Fact]

@@ -9,7 +9,7 @@ namespace Sydatia.Tests.Core;
 public class PartyGameTests
 {
     [Fact]
-    public void MafiaPicksAVictimAtNightAndSparesItsOwn()
+    public void MafiaPicksAVictimAtNightSparesItsOwnAndAnnouncesATiedRevote()
     {
         var t = new Table("mafia", 6, seed: 3);
         var g = (MafiaGame)t.Game;
@@ -29,6 +29,17 @@ public class PartyGameTests
         var noDoctor = (MafiaGame)new Table("mafia", 6, info.WithChoice(0, 2, 1)).Game;
         Assert.DoesNotContain(Role.Doctor, noDoctor.Roles);
         Assert.Contains(Role.Doctor, g.Roles);
+
+        // Ночь без выбора, голоса 3 на 3 и снова 3 на 3: никого не выгнали, и это видно в новостях.
+        var tie = new Table("mafia", 6, seed: 3);
+        tie.Now = tie.Now.AddSeconds(MafiaGame.NightSeconds + 1);
+        Assert.True(tie.Game.Tick());
+        for (var i = 0; i < 6; i++) Assert.Null(tie.Move(i, new MafiaMove { Kind = MKind.Ready }));
+        for (var round = 0; round < 2; round++)
+            for (var i = 0; i < 6; i++) Assert.Null(tie.Move(i, new MafiaMove { Kind = MKind.Vote, Target = i % 2 == 0 ? 1 : 0 }));
+        var night = tie.View<MafiaView>(0);
+        Assert.Equal((MPhase.Night, 2, "Опять ничья — никого не выгнали"), (night.Phase, night.Day, night.News));
+        Assert.Equal("Опять ничья — никого не выгнали. Ночь 2", tie.Game.Log);
     }
 
     [Fact]
@@ -74,5 +85,9 @@ public class PartyGameTests
         Assert.Equal(loser, reveal.RoundLoser);
         Assert.Equal(LiarGame.Start - 1, reveal.Counts[loser]);
         Assert.Equal(LiarGame.Start, reveal.Counts[1 - loser]);
+        // Вскрытие показывает все кубики, что были под стаканами, и проигранный тоже.
+        var all = reveal.All!;
+        Assert.Equal(actual, all.Sum(d => d.Count(x => x is 4 or 1)));
+        Assert.All(all, d => Assert.Equal(LiarGame.Start, d.Count));
     }
 }

@@ -276,7 +276,7 @@ public sealed class MafiaBoard : Board
         if (v.Phase == MPhase.Night)
         {
             bool self = i == me;
-            if (v.Action is not null && (!self || v.Me == Role.Don) &&
+            if (v.Action is not null && (!self || v.Me == Role.Doctor) &&
                 !(MafiaGame.IsMafia(v.Me) && v.Roles[i] is Role x && MafiaGame.IsMafia(x)))
                 yield return Move(Cap(v.Action), new MafiaMove { Kind = MKind.Act, Target = i }, v.MyTarget == i);
             if (v.NeedCheck && !self && !v.Checks.ContainsKey(i))

@@ -13,6 +13,7 @@ public sealed class LiarGame : Game<LiarMove>
     private readonly Random rng;
     private int round;
     private int challenger = -1, actual, roundLoser = -1;
+    private List<List<int>>? shown;                // кубики, какими их застало «Не верю!»
 
     public LiarGame(string[] names, Random rng) : base(names)
     {
@@ -41,6 +42,7 @@ public sealed class LiarGame : Game<LiarMove>
         BidCount = BidFace = 0;
         challenger = roundLoser = -1;
         Bidder = -1;
+        shown = null;
         Turn = Alive(starter) ? starter : NextAlive(starter);
         Pause = 1800;
     }
@@ -81,6 +83,7 @@ public sealed class LiarGame : Game<LiarMove>
                 challenger = p;
                 bool bluff = actual >= BidCount;                              // ставка оказалась честной — вскрывший ошибся
                 roundLoser = bluff ? p : Bidder;
+                shown = Dice.Select(d => d.ToList()).ToList();
                 Dice[roundLoser].RemoveAt(0);
                 Phase = LPhase.Reveal;
                 Log = $"{Names[p]}: «Не верю!» На столе {actual} × «{BidFace}» — " +
@@ -123,7 +126,7 @@ public sealed class LiarGame : Game<LiarMove>
         MyDice = Dice[me].ToList(),
         Counts = Dice.Select(d => d.Count).ToArray(),
         Total = Total, BidCount = BidCount, BidFace = BidFace, Bidder = Bidder,
-        All = (Phase == LPhase.Reveal || Finished) ? Dice.Select(d => d.ToList()).ToList() : null,
+        All = (Phase == LPhase.Reveal || Finished) ? shown ?? Dice.Select(d => d.ToList()).ToList() : null,
         Actual = actual, Challenger = challenger, RoundLoser = roundLoser,
     };
 

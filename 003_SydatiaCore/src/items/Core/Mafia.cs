@@ -199,7 +199,7 @@ public sealed class MafiaGame : Game<MafiaMove>
             .GroupBy(i => votes[i]).Select(g => (who: g.Key, n: g.Count())).ToList();
         if (tally.Count == 0)
         {
-            Log = "Никого не выгнали"; StartNight(); return;
+            News = "Никого не выгнали"; StartNight(); Log = News + ". Ночь " + Day; return;
         }
         int top = tally.Max(x => x.n);
         var leaders = tally.Where(x => x.n == top).Select(x => x.who).OrderBy(x => x).ToList();
@@ -209,9 +209,10 @@ public sealed class MafiaGame : Game<MafiaMove>
             if (between == null) StartVote(leaders);
             else
             {
-                Log = "Опять ничья — никого не выгнали";
+                News = "Опять ничья — никого не выгнали";
                 Pause = 2500;
                 StartNight();
+                Log = News + ". Ночь " + Day;
             }
             return;
         }

@@ -148,7 +148,8 @@ public sealed class CheckersGame : Game<BoardMove>
         var capture = takes.Any(x => x.To == m.To);
         Cells[m.From] = 0;
         var row = m.To / 8;
-        if (Math.Abs(piece) == 1 && row == (p == 0 ? 0 : 7)) piece *= 2;
+        var man = Math.Abs(piece) == 1;
+        if (man && row == (p == 0 ? 0 : 7)) piece *= 2;
         Cells[m.To] = piece;
         lastFrom = m.From;
         lastTo = m.To;
@@ -166,7 +167,7 @@ public sealed class CheckersGame : Game<BoardMove>
         }
         else
         {
-            quiet = Math.Abs(piece) == 1 ? 0 : quiet + 1;
+            quiet = man ? 0 : quiet + 1;
             Log = $"{Names[p]}: {Sq(m.From)}–{Sq(m.To)}";
         }
 
