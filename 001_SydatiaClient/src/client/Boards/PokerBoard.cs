@@ -50,6 +50,7 @@ public sealed class PokerBoard : Board
     public override bool LogClickable => v is { History.Count: > 0 };
     public override string LogTip => "История раздач";
     public override void LogClick() { historyPopup.Child = HistoryCard(); historyPopup.IsOpen = !historyPopup.IsOpen; }
+    public override int FinishDelayMs => 2500;
     public override void Redraw() => Render();
     public override void OnError() => Render();
     public override string? FinishIcon(StateMsg s) => "trophy";
@@ -75,12 +76,17 @@ public sealed class PokerBoard : Board
             if (v.Bets.Where((b, p) => b > old.Bets.ElementAtOrDefault(p)).Any()) Sound.Play(Sfx.ChipClick);
             if (v.AllIn.Where((a, p) => a && !old.AllIn.ElementAtOrDefault(p)).Any()) Sound.Play(Sfx.AllIn);
             else if (v.Acts.Where((a, p) => a == "Чек" && old.Acts.ElementAtOrDefault(p) != "Чек").Any()) Sound.Play(Sfx.Check);
-            if (v.Reveal && !old.Reveal && !s.Finished)
+            if (v.Reveal && !old.Reveal)
             {
                 ShowDealResult(s.Log);
                 for (int p = 0; p < v.Won.Length; p++)
                     if (v.Won[p] > 0) Table.FlyChips(fx, PotAt(), SeatAt(p), 300, 5);
             }
+        }
+        if (MyTurn(v, s) && (old == null || !MyTurn(old, prev!) || old.HandNo != v.HandNo || old.Board.Count != v.Board.Count))
+        {
+            raiseTo = v.MinRaiseTo;                  // новое решение — с минимального повышения
+            Sound.PlayLater(Sfx.YourTurn, 300);
         }
         if (v.Board.Count < 4) { turning = null; turningAt = -1; }
         if (historyPopup.IsOpen) historyPopup.Child = HistoryCard();
@@ -156,7 +162,8 @@ public sealed class PokerBoard : Board
             var at = SeatAt(p);
             bool mine = p == s.You;
             double scale = mine ? 1 : Table.OpponentCardScale;
-            if (pv.Hole.ElementAtOrDefault(p) is { } hole)
+            // закрытые карты того, кто в раздаче, — рубашкой
+            if ((pv.Hole.ElementAtOrDefault(p) ?? (pv.InHand[p] ? [null, null] : null)) is { } hole)
                 for (int i = 0; i < hole.Count; i++)
                 {
                     int card = i;
@@ -188,13 +195,15 @@ public sealed class PokerBoard : Board
             else if (pv.Folded[p]) tags.Add("пас");
             else if (pv.Acts[p] is { Length: > 0 } act) tags.Add(act);
             if (pv.HandNames.ElementAtOrDefault(p) is { } handName) tags.Add(handName);
-            if (pv.RunOut && pv.Equity.ElementAtOrDefault(p) >= 0 && pv.InHand[p] && !pv.Folded[p]) tags.Add($"{pv.Equity[p]}%");
+            if (pv.RunOut && pv.Equity.ElementAtOrDefault(p) >= 0 && pv.InHand[p] && !pv.Folded[p]) tags.Add($"{pv.Equity[p] / 100.0:0.#}%");
             if (pv.Won[p] > 0) tags.Add("+" + Amount(pv.Won[p]));
             if (tags.Count > 0) Put(labels, Chip(string.Join(" · ", tags), 12, pv.Won[p] > 0 ? Theme.Accent : null), at.X, at.Y + 58, 0.5, 0);
-            if (pv.RunOut && pv.Outs.ElementAtOrDefault(p) is { Count: > 0 } outs)
+            var outs = pv.Outs.ElementAtOrDefault(p) ?? [];
+            var flush = pv.FlushOuts.ElementAtOrDefault(p) ?? [];
+            if (pv.RunOut && outs.Count + flush.Count > 0)
             {
-                var suits = pv.FlushOuts.ElementAtOrDefault(p)?.Select(c => c.Suit).Distinct() ?? [];
-                Put(labels, Row($"ауты {outs.Count}:", outs.Where(c => !suits.Contains(c.Suit)).Select(c => CardArt.Mini(c, Four))
+                var suits = flush.Select(c => c.Suit).Distinct();
+                Put(labels, Row($"ауты {outs.Count + flush.Count}:", outs.Where(c => !suits.Contains(c.Suit)).Select(c => CardArt.Mini(c, Four))
                     .Concat(suits.Select(su => CardArt.Blank(su, Four)))), at.X, at.Y + 86, 0.5, 0);
             }
             // ставка — стопкой между местом и центром
@@ -203,6 +212,9 @@ public sealed class PokerBoard : Board
                     at.X + (cx - at.X) * 0.35, at.Y + (cy - at.Y) * 0.35 - 20, 0.5, 0.5);
             if (p == pv.Dealer) dealer.Put(labels, p, new Point(at.X + 92, at.Y - 40));
         }
+
+        // торговля — над своими картами, как рука в «Дураке»
+        bottom.Margin = new(0, 0, 0, H - (SeatAt(s.You).Y - 70 - CardArt.H / 2) + 4);
 
         foreach (string key in sprites.Keys.Where(key => !live.Contains(key)).ToArray())
         {
@@ -217,10 +229,10 @@ public sealed class PokerBoard : Board
     {
         if (st is not { } s || v is not { } pv) return;
         labels.Children.Remove(clockBox);
-        int left = pv.Paused && pv.ResumeIn >= 0 ? pv.ResumeIn : pv.TimeLeft;
-        if (left < 0 || W < 50) return;
+        int left = pv.Paused ? pv.ResumeIn : pv.TimeLeft;
+        if ((left < 0 && !pv.Paused) || W < 50) return;
         left = Math.Max(0, left - (int)(DateTime.UtcNow - got).TotalMilliseconds);
-        clock.Text = pv.Paused ? $"Продолжаем через {left / 1000 + 1}" : $"⏱ {left / 1000}" + (pv.TimeBanks.ElementAtOrDefault(pv.Turn) is > 0 and var banks ? $" · запас {banks}" : "");
+        clock.Text = pv.Paused ? (pv.ResumeIn < 0 ? "⏸ Пауза" : $"Продолжаем через {left / 1000 + 1}") : $"⏱ {left / 1000}" + (pv.TimeBanks.ElementAtOrDefault(pv.Turn) is > 0 and var banks ? $" · запас {banks}" : "");
         var at = pv.Paused ? PotAt() : SeatAt(pv.Turn);
         Put(labels, clockBox, at.X, at.Y - (pv.Paused ? 40 : 150), 0.5, 0);
     }
@@ -313,7 +325,7 @@ public sealed class PokerBoard : Board
             list.Children.Add(Row("Стол:", hand.Board.Select(c => CardArt.Mini(c, Four))));
             foreach (var seat in hand.Seats)
                 list.Children.Add(Row(seat.Name + (seat.Won > 0 ? " +" + Amount(seat.Won) : "") + (seat.Folded ? " · пас" : seat.Hand is { } h ? " · " + h : ""),
-                    seat.Hole.Select(c => c is { } card ? CardArt.Mini(card, Four) : CardArt.Blank(0, Four))));
+                    seat.Hole.Select(c => c is { } card ? CardArt.Mini(card, Four) : new Viewbox { Width = 26, Height = 36, Child = CardArt.Back() })));
             foreach (var a in hand.Actions)
                 list.Children.Add(new TextBlock { Text = a, FontSize = 12, Foreground = Theme.Text2 });
         }
