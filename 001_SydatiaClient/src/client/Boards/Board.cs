@@ -78,7 +78,7 @@ public abstract class Board : Grid
 
     protected void Send(object move) => Win.SendMove(move);
     protected static T ViewOf<T>(StateMsg s) => ((JsonElement)s.View!).Deserialize<T>(Protocol.Json)!;
-    protected static Visibility Vis(bool v) => v ? Visibility.Visible : Visibility.Collapsed;
+    protected internal static Visibility Vis(bool v) => v ? Visibility.Visible : Visibility.Collapsed;
     protected static Brush Hex(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
 
     /// Короткий слитный ярлык (целевое число, выбранная масть): общий стиль, варианты — вызывающему.
