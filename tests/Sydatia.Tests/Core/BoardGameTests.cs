@@ -55,6 +55,11 @@ public class BoardGameTests
         Assert.False(quiet.Finished);
         Shuffle(1);
         Assert.Equal(Outcome.Draw, quiet.OutcomeOf(0));
+
+        // Поддавки: ход, после которого чёрной шашке h2 некуда ходить, отдаёт победу чёрным — бот его не выбирает.
+        cells = new int[64];
+        cells[Sq("f2")] = 2; cells[Sq("h2")] = -1;
+        Assert.NotEqual(Sq("g1"), new CheckersGame(cells, 0, true).Bot(0, new Random(1))!.To);
     }
 
     [Fact]

@@ -102,6 +102,24 @@ public class CardGameTests
         Assert.NotEqual(turn, after.Turn);
     }
 
+    // Распасы: первые две взятки начинает первая рука, третью — взявший вторую.
+    [Fact]
+    public void PrefRaspasyThirdTrickIsLedByTheTakerOfTheSecond()
+    {
+        var t = new Table("pref", 3);
+        var g = (PrefGame)t.Game;
+        for (var i = 0; i < 3; i++) Assert.Null(t.Move(g.Turn, new PrefMove { Kind = Sydatia.Core.Pref.PKind.Pass }));
+        Assert.True(g.Raspasy);
+        while (g.TricksPlayed < 2)
+        {
+            var legal = g.LegalCards(g.Turn).OrderBy(c => c.Rank);
+            var card = g.Turn == g.FirstHand ? legal.First() : legal.Last();
+            Assert.Null(t.Move(g.Turn, new PrefMove { Kind = Sydatia.Core.Pref.PKind.Play, Card = card }));
+        }
+        Assert.NotEqual(g.FirstHand, g.LastTaker);
+        Assert.Equal(g.LastTaker, g.Turn);
+    }
+
     [Fact]
     public void DebercOrdersTheUpcardSuitAndDealsTheRest()
     {

@@ -327,8 +327,8 @@ public sealed class PrefGame : Game<PrefMove>
         LastTrick = Trick.ToList();
         LastTaker = win.Seat;
         Trick.Clear();
-        // На распасах первые взятки начинает первая рука.
-        Turn = Raspasy && TricksPlayed <= 2 ? FirstHand : win.Seat;
+        // На распасах первые две взятки начинает первая рука.
+        Turn = Raspasy && TricksPlayed < 2 ? FirstHand : win.Seat;
         Log = $"{Names[win.Seat]} берёт взятку";
         Pause = 1900;
         if (Hands.All(h => h.Count == 0)) Score();

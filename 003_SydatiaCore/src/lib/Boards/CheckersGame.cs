@@ -209,7 +209,7 @@ public sealed class CheckersGame : Game<BoardMove>
         if (Chain >= 0) copy.Chain = Chain;
         foreach (var sq in Captured) copy.Captured.Add(sq);
         copy.Do(p, m);
-        if (copy.Finished) return 1000;
+        if (copy.Finished) return copy.OutcomeOf(p) == Outcome.Win ? 1000 : -1000;
         var jump = copy.Turn != p ? copy.Legal().Count(x => copy.Captures(x.From, copy.Cells[x.From]).Count > 0) * 10 : 5;
         var gift = Math.Abs(copy.Cells[m.To]) == 2 && Math.Abs(Cells[m.From]) == 1 ? 8 : 0;
         return jump - gift;
