@@ -140,7 +140,7 @@ public sealed class DieKind
 		for (var i = 0; i < g.Length; i++)
 		{
 			var e = (g[i] - top) * sharp;
-			if (e > -12 && i != t)
+			if (sharp > 0 && e > -12 && i != t)
 				w += N[i] * System.Math.Exp(e);
 		}
 		return (t, (w + N[t]).Norm());

@@ -23,6 +23,9 @@ public class DieKindTests
         {
             var opposite = Enumerable.Range(0, 6).Single(j => V3.Dot(d6.N[i], d6.N[j]) < -0.999);
             Assert.Equal(7, d6.Label[i] + d6.Label[opposite]);
+            // Рёбра кубика не сглажены: в середине грани нормаль — нормаль самой грани.
+            var (face, normal) = d6.Surface(d6.C[i]);
+            Assert.Equal((i, 1.0), (face, Math.Round(V3.Dot(normal, d6.N[i]), 9)));
         }
     }
 }
