@@ -158,6 +158,7 @@ public sealed class CrocBoard : Board
             unsent.Clear();
             live = null;
             drawing = false;
+            paper.ReleaseMouseCapture();
             sentStrokes = -1;              // every stroke of the old turn is gone
         }
         if (was is not null && was.Phase != v.Phase && v.Phase == CPhase.Draw && v.Drawer == s.You)

@@ -140,6 +140,7 @@ public sealed class GridBoard : Board
         if (st is not { Finished: false } || v == null || v.Turn != st.You)
             return;
         int sq = SquareAt(p);
+        promoAsk = null;
         if (sq < 0) { sel = -1; Draw(); return; }
         if (sel >= 0)
         {

@@ -249,7 +249,7 @@ public sealed class GoBoard : Board
     {
         int n = v.Size;
         double d = S * 0.94;
-        var stone = new Ellipse { Width = d, Height = d, Fill = color == BlackColor ? BlackStone : WhiteStone, Opacity = 0, IsHitTestVisible = false };
+        var stone = new Ellipse { Width = d, Height = d, Fill = color == BlackColor ? BlackStone : WhiteStone, Opacity = 1, IsHitTestVisible = false };
         Canvas.SetLeft(stone, ox + i % n * S - d / 2);
         Canvas.SetTop(stone, oy + i / n * S - d / 2);
         stone.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(350)) { BeginTime = TimeSpan.FromMilliseconds(120) });

@@ -93,7 +93,9 @@ public sealed class MafiaBoard : Board
                 }
                 if (v.Action is not null && v.MyTarget < 0)
                 {
-                    Send(new MafiaMove { Kind = MKind.Act, Target = target });
+                    // Своих мафия не трогает — как и кнопки под местами.
+                    others.RemoveAll(i => MafiaGame.IsMafia(v.Me) && v.Roles[i] is Role x && MafiaGame.IsMafia(x));
+                    Send(new MafiaMove { Kind = MKind.Act, Target = others[rng.Next(others.Count)] });
                     break;
                 }
                 break;

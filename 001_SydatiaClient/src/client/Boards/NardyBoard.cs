@@ -410,7 +410,7 @@ public sealed class NardyBoard : Board
     void Animate(FrameworkElement c, NardyView pv, NardyView nv)
     {
         Point from = nv.LastFrom == Bar
-            ? BarPos(nv.Turn == st!.You ? st.You : nv.Turn, 0)
+            ? BarPos(pv.Turn, 0)
             : nv.LastFrom < 0 ? default : CheckerPos(nv.LastFrom, Math.Max(0, Math.Abs(pv.Points[nv.LastFrom]) - 1), Math.Abs(pv.Points[nv.LastFrom]));
         if (nv.LastFrom < -1) return;
         double dx = from.X - (Canvas.GetLeft(c) + ch / 2), dy = from.Y - ch / 2 - Canvas.GetTop(c);

@@ -265,7 +265,7 @@ public sealed class ThousandBoard : Board
         int sweepMs = 0;
         if (freshDeal && p != null)
         {
-            var isSweep = p.Trick.Count > 0 && v.LastTrick.Count == 3 && v.LastTaker >= 0;
+            var isSweep = p.Trick.Count > 0 && v.Trick.Count == 0 && v.LastTrick.Count == 3 && v.LastTaker >= 0;
             var last = isSweep ? v.LastTrick.ToDictionary(t => Key(t.Card)) : new Dictionary<string, TrickCard>();
             foreach (var t in from t in last.Values where !sprites.ContainsKey(Key(t.Card)) select t)
             {
