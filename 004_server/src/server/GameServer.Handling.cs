@@ -74,7 +74,7 @@ public sealed partial class GameServer
                 var code = m.Code?.Trim().ToUpperInvariant() ?? "";
                 if (!rooms.TryGetValue(code, out r!)) return "Стол не найден";
                 if (r.Playing) return "Там уже идёт партия, подожди конца";
-                if (r.Seats.Count >= 12) return "Стол полный";
+                if (r.Seats.Count >= Protocol.MaxSeats) return "Стол полный";
                 if (r.Seats.Any(s => s.Name == name)) return "Такое имя за столом уже есть";
             }
             var seat = new Seat
@@ -82,8 +82,8 @@ public sealed partial class GameServer
                 Name = name,
                 Conn = c,
                 ResumeToken = Guid.NewGuid(),
-                Avatar = Math.Clamp(m.Avatar, 0, 15),
-                Color = Math.Clamp(m.Color, 0, 7)
+                Avatar = Math.Clamp(m.Avatar, 0, Protocol.AvatarCount - 1),
+                Color = Math.Clamp(m.Color, 0, Protocol.ColorCount - 1)
             };
             r.Seats.Add(seat);
             ToLobby(r);
@@ -97,7 +97,7 @@ public sealed partial class GameServer
         if (room == null || c.Seat == null) return "Сначала сядь за стол";
         var i = room.Seats.IndexOf(c.Seat);
         var isHost = room.Host == c.Seat;
-        var g2 = Games.Find(room.GameId)!;
+        var info = Games.Find(room.GameId)!;
         switch (m.T)
         {
             case "leave":
@@ -107,13 +107,13 @@ public sealed partial class GameServer
             case "addBot":
                 if (!isHost) return "Ботов добавляет создатель стола";
                 if (room.Playing) return "Партия уже идёт";
-                if (!g2.Bots && !TestBots) return $"В «{g2.Name}» играют только люди";
-                if (room.Seats.Count >= Math.Min(12, g2.Max)) return $"В «{g2.Name}» больше {g2.Max} не садятся";
+                if (!info.Bots && !TestBots) return $"В «{info.Name}» играют только люди";
+                if (room.Seats.Count >= Math.Min(Protocol.MaxSeats, info.Max)) return $"В «{info.Name}» больше {info.Max} не садятся";
                 room.Seats.Add(new Seat
                 {
                     Name = "Бот " + BotNames.First(n => room.Seats.All(s => s.Name != "Бот " + n)),
-                    Avatar = rng.Next(16),
-                    Color = rng.Next(8)
+                    Avatar = rng.Next(Protocol.AvatarCount),
+                    Color = rng.Next(Protocol.ColorCount)
                 });
                 ToLobby(room);
                 Broadcast(room);
@@ -142,15 +142,15 @@ public sealed partial class GameServer
                 if (!isHost) return "Начинает создатель стола";
                 if (room.WaitingForPlayer)
                     return "Ждём возвращения игрока";
-                if (room.Playing && g2.Group != "solo") return "Партия уже идёт";
-                if (room.Seats.Count < g2.Min || room.Seats.Count > g2.Max)
-                    return g2.Min == g2.Max ? $"В «{g2.Name}» играют ровно {g2.Players}" : $"В «{g2.Name}» играют {g2.Players}";
-                if (!g2.Bots && !TestBots && room.Seats.Any(s => s.IsBot)) return $"В «{g2.Name}» играют только люди — убери ботов";
+                if (room.Playing && info.Group != "solo") return "Партия уже идёт";
+                if (room.Seats.Count < info.Min || room.Seats.Count > info.Max)
+                    return info.Min == info.Max ? $"В «{info.Name}» играют ровно {info.Players}" : $"В «{info.Name}» играют {info.Players}";
+                if (!info.Bots && !TestBots && room.Seats.Any(s => s.IsBot)) return $"В «{info.Name}» играют только люди — убери ботов";
                 var prev = room.Game ?? room.Prev;
                 var opponentReplaced = room.DurakOpponentReplaced;
                 var lastDurak = room.Game as DurakGame;
                 var durak = lastDurak is { Finished: true } && !opponentReplaced ? lastDurak : null;
-                room.Game = g2.Create(room.Seats.Select(s => s.Name).ToArray(), rng,
+                room.Game = info.Create(room.Seats.Select(s => s.Name).ToArray(), rng,
                     prev is { N: var n } && n == room.Seats.Count ? prev : null, room.Option);
                 room.DurakSeriesWins = durak == null ? null : CountDurakWins(durak, room.DurakSeriesWins);
                 room.DurakOpponentReplaced = false;

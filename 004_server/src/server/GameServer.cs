@@ -14,7 +14,7 @@ public sealed partial class GameServer
     private readonly object sync = new();
     private readonly Dictionary<string, Room> rooms = new();
     private readonly Random rng = new();
-    private System.Net.Sockets.TcpListener listener = null!;
+    private TcpListener listener = null!;
     private volatile bool stopped;
     private string? updateDirectory;
 

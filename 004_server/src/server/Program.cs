@@ -1,6 +1,7 @@
+using Sydatia.Core;
 using Sydatia.Server;
 
-int port = 7788;
+int port = Protocol.DefaultPort;
 if (args.Length > 1 || (args.Length == 1 && (!int.TryParse(args[0], out port) || port is < 1 or > 65535)))
 {
     Console.Error.WriteLine("Использование: Sydatia.Server [порт от 1 до 65535]");
