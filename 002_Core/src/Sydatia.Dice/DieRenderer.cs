@@ -190,8 +190,8 @@ public sealed class DieRenderer {
     }
 
     // Pips: a dot layout per value, scaled to the face texture.
-    static void DrawPips(Graphics gr, int n, int TEX) {
-        var o = TEX * 0.27f; var c = TEX * 0.5f; var e = TEX * 0.73f; var r = TEX * 0.085f;
+    static void DrawPips(Graphics gr, int n, int tex) {
+        var o = tex * 0.27f; var c = tex * 0.5f; var e = tex * 0.73f; var r = tex * 0.085f;
         var spots = n switch {
             1 => new[] { (c, c) },
             2 => new[] { (o, o), (e, e) },
@@ -209,8 +209,8 @@ public sealed class DieRenderer {
 
     public unsafe void SetNumbers(int[] nums) {
         numFont ??= Fonts.Family(new[] { "Segoe UI Semibold", "Segoe UI" });
-        var TEX = kind.Tex;
-        using var bmp = new Bitmap(TEX, TEX, PixelFormat.Format32bppArgb);
+        var tex = kind.Tex;
+        using var bmp = new Bitmap(tex, tex, PixelFormat.Format32bppArgb);
         using var gr = Graphics.FromImage(bmp);
         gr.SmoothingMode = SmoothingMode.AntiAlias;
         for (var t = 0; t < kind.Faces; t++) {
@@ -222,31 +222,31 @@ public sealed class DieRenderer {
                 if (text.Contains('1')) AddFeet(gr, gp, text, size);
                 return gp;
             }
-            if (Pips) DrawPips(gr, nums[t], TEX);
+            if (Pips) DrawPips(gr, nums[t], tex);
             else {
-            var size = TEX * (kind.Cube ? 0.34f : 0.42f);
-            var full = TEX * (kind.Cube ? 0.6f : 0.68f);
+            var size = tex * (kind.Cube ? 0.34f : 0.42f);
+            var full = tex * (kind.Cube ? 0.6f : 0.68f);
             var gp = Path(size);
             var b = gp.GetBounds();
             if (b.Width > full) {
                 size *= full / b.Width;
                 gp.Dispose(); gp = Path(size); b = gp.GetBounds();
             }
-            using (var shift = new Matrix()) { shift.Translate(TEX / 2f - (b.X + b.Width / 2f), TEX / 2f - (b.Y + b.Height / 2f)); gp.Transform(shift); }
+            using (var shift = new Matrix()) { shift.Translate(tex / 2f - (b.X + b.Width / 2f), tex / 2f - (b.Y + b.Height / 2f)); gp.Transform(shift); }
             gr.FillPath(Brushes.White, gp);
             gp.Dispose();
             // An underline tells a number apart from the one it turns into upside down.
             if (FlipsTo(text, kind.Sides)) {
-                var w = b.Width * 0.7f; var h = size * 0.055f; var yBar = TEX / 2f + b.Height / 2 + size * 0.12f;
-                using var bar = Shapes.Round(new RectangleF(TEX / 2f - w / 2, yBar, w, h), h / 2);
+                var w = b.Width * 0.7f; var h = size * 0.055f; var yBar = tex / 2f + b.Height / 2 + size * 0.12f;
+                using var bar = Shapes.Round(new RectangleF(tex / 2f - w / 2, yBar, w, h), h / 2);
                 gr.FillPath(Brushes.White, bar);
             }
             }
-            var mask = new byte[TEX * TEX];
-            var data = bmp.LockBits(new Rectangle(0, 0, TEX, TEX), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            for (var y = 0; y < TEX; y++) { var row = (byte*)data.Scan0 + y * data.Stride; for (var x = 0; x < TEX; x++) mask[y * TEX + x] = row[x * 4 + 3]; }
+            var mask = new byte[tex * tex];
+            var data = bmp.LockBits(new Rectangle(0, 0, tex, tex), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            for (var y = 0; y < tex; y++) { var row = (byte*)data.Scan0 + y * data.Stride; for (var x = 0; x < tex; x++) mask[y * tex + x] = row[x * 4 + 3]; }
             bmp.UnlockBits(data);
-            masks[t] = Engrave(mask, TEX, (int)Math.Round(GROOVE * TEX / kind.W));
+            masks[t] = Engrave(mask, tex, (int)Math.Round(GROOVE * tex / kind.W));
         }
     }
 
@@ -273,17 +273,17 @@ public sealed class DieRenderer {
     }
 
     // Blurs the mask into a depth field and packs ink, depth and the two slopes of that depth for every mip level.
-    static byte[][] Engrave(byte[] top, int TEX, int GROOVE) {
-        var f = new float[TEX * TEX];
+    static byte[][] Engrave(byte[] top, int tex, int radius) {
+        var f = new float[tex * tex];
         for (var i = 0; i < f.Length; i++) f[i] = top[i] / 255f;
-        for (var pass = 0; pass < 2; pass++) { BoxBlur(f, TEX, GROOVE, true); BoxBlur(f, TEX, GROOVE, false); }
-        var deep = new byte[TEX * TEX];
+        for (var pass = 0; pass < 2; pass++) { BoxBlur(f, tex, radius, true); BoxBlur(f, tex, radius, false); }
+        var deep = new byte[tex * tex];
         for (var i = 0; i < deep.Length; i++) { var s = Math.Clamp((f[i] - 0.12) / 0.7, 0, 1); deep[i] = (byte)Math.Round(255 * s * s * (3 - 2 * s)); }
 
-        var cc = Mips(top, TEX, 1);
-        var elC = Mips(deep, TEX, 1);
+        var cc = Mips(top, tex, 1);
+        var elC = Mips(deep, tex, 1);
         var el = new byte[LEVELS][];
-        for (int l = 0, s = TEX; l < LEVELS; l++, s /= 2) {
+        for (int l = 0, s = tex; l < LEVELS; l++, s /= 2) {
             var src = elC[l];
             var cur = el[l] = new byte[s * s * 4];
             for (var y = 0; y < s; y++) for (var x = 0; x < s; x++) {
@@ -299,16 +299,16 @@ public sealed class DieRenderer {
         return el;
     }
 
-    // Running-sum box blur of radius GROOVE along rows or columns.
-    static void BoxBlur(float[] a, int TEX, int GROOVE, bool horiz) {
-        Parallel.For(0, TEX, line => {
-            Span<float> row = stackalloc float[TEX];
-            for (var i = 0; i < TEX; i++) row[i] = a[horiz ? line * TEX + i : i * TEX + line];
+    // Running-sum box blur of the given radius along rows or columns.
+    static void BoxBlur(float[] a, int tex, int radius, bool horiz) {
+        Parallel.For(0, tex, line => {
+            Span<float> row = stackalloc float[tex];
+            for (var i = 0; i < tex; i++) row[i] = a[horiz ? line * tex + i : i * tex + line];
             float s = 0; int c = 0;
-            for (int i = -GROOVE, lo = -GROOVE - 1; i < TEX; i++, lo++) {
-                if (i + GROOVE < TEX) { s += row[i + GROOVE]; c++; }
+            for (int i = -radius, lo = -radius - 1; i < tex; i++, lo++) {
+                if (i + radius < tex) { s += row[i + radius]; c++; }
                 if (lo >= 0) { s -= row[lo]; c--; }
-                if (i >= 0) a[horiz ? line * TEX + i : i * TEX + line] = s / c;
+                if (i >= 0) a[horiz ? line * tex + i : i * tex + line] = s / c;
             }
         });
     }
@@ -323,10 +323,10 @@ public sealed class DieRenderer {
         var f = Math.Min(Math.Min(-xx + kx, -yy + ky), -zz + kz);
         if (n > f || f < 0) return -1;
         var t = n;
-        void Edge(double a, double hb, double qa, double uc, double vd) {
-            var d = hb * hb - a * qa; if (d <= 0) return;
-            d = (-hb - Math.Sqrt(d)) / a;
-            if (d > 0 && d < t && Math.Abs(uc + vd * d) < H) t = d;
+        void Edge(double a, double halfB, double c, double origin, double dir) {
+            var d = halfB * halfB - a * c; if (d <= 0) return;
+            d = (-halfB - Math.Sqrt(d)) / a;
+            if (d > 0 && d < t && Math.Abs(origin + dir * d) < H) t = d;
         }
         double xt = ro.X + t * dirx, yt = ro.Y + t * diry, zt = ro.Z + t * dirz;
         var xs = xt < 0 ? -1.0 : 1; var ys = yt < 0 ? -1.0 : 1; var zs = zt < 0 ? -1.0 : 1;
@@ -334,18 +334,18 @@ public sealed class DieRenderer {
         var dx = dirx * xs; var dy = diry * ys; var dz = dirz * zs;
         double jx = xt * xs - H, jy = yt * ys - H, jz = zt * zs - H;
         if (Math.Min(Math.Min(Math.Max(jx, jy), Math.Max(jy, jz)), Math.Max(jz, jx)) < 0) return t;
-        double axp = ox - H, ayp = oy - H, azp = oz - H;
-        double dax = dx * dx, dby = dy * dy, dcz = dz * dz;
-        double rax = axp * axp, rby = ayp * ayp, rcz = azp * azp;
-        double pbbb = axp * dx, pccc = ayp * dy, pddd = azp * dz;
+        double px = ox - H, py = oy - H, pz = oz - H;
+        double dx2 = dx * dx, dy2 = dy * dy, dz2 = dz * dz;
+        double px2 = px * px, py2 = py * py, pz2 = pz * pz;
+        double pdx = px * dx, pdy = py * dy, pdz = pz * dz;
         const double E = 0.0036;
         t = 1e20;
-        var tin = pbbb + pccc + pddd;
-        var tout = rax + rby + rcz - E;
-        var disc = tin * tin - tout; if (disc > 0) t = -tin - Math.Sqrt(disc);
-        Edge(dby + dcz, pccc + pddd, rby + rcz - E, ox, dx);
-        Edge(dcz + dax, pddd + pbbb, rcz + rax - E, oy, dy);
-        Edge(dax + dby, pbbb + pccc, rax + rby - E, oz, dz);
+        var cornerB = pdx + pdy + pdz;
+        var cornerC = px2 + py2 + pz2 - E;
+        var disc = cornerB * cornerB - cornerC; if (disc > 0) t = -cornerB - Math.Sqrt(disc);
+        Edge(dy2 + dz2, pdy + pdz, py2 + pz2 - E, ox, dx);
+        Edge(dz2 + dx2, pdz + pdx, pz2 + px2 - E, oy, dy);
+        Edge(dx2 + dy2, pdx + pdy, px2 + py2 - E, oz, dz);
         return t > 1e19 ? -1 : t;
     }
 
@@ -461,19 +461,19 @@ public sealed class DieRenderer {
         if (taps > 1 && along > 1e-6) { au = vu / along * foot * stretch / Wh; av = vw / along * foot * stretch / Wh; }
         else taps = 1;
         var g = SampleGroove(face, h, s, lod, au, av, taps);
-        var lodC = Math.Clamp((int)Math.Round(Math.Log2(foot * 512 / Wh)), 0, LEVELS - 1);
-        var spin = Math.Clamp(3.6 - Math.Log2(foot * 512), 0.3, 1);
-        n = (n + (U * g.Du + vv * g.Dv) * (DEEP * spin / Wh)).Norm();
+        var lodC = Math.Clamp((int)Math.Round(Math.Log2(foot * TEX / Wh)), 0, LEVELS - 1);
+        var detail = Math.Clamp(3.6 - Math.Log2(foot * 512), 0.3, 1);
+        n = (n + (U * g.Du + vv * g.Dv) * (DEEP * detail / Wh)).Norm();
 
-        var stud2 = 0.0;
-        var concealMul = 1 - 0.2 * g.Depth * spin;
+        var selfShadow = 0.0;
+        var occlusion = 1 - 0.2 * g.Depth * detail;
         // Self-shadow: where the groove is shallower toward the key light, its wall shades this point.
         var toKey = V3.Dot(keyL, N);
         if (g.Depth > 0.02 && toKey > 0.05) {
             var step = DEEP * g.Depth / toKey / Wh;
-            var g2 = SampleGroove(face, h + V3.Dot(keyL, U) * step, s + V3.Dot(keyL, vv) * step, lod, 0, 0, 1);
-            stud2 = Math.Clamp((g.Depth - g2.Depth) * 2, 0, 1) * spin;
-            concealMul *= 1 - 0.35 * stud2;
+            var towardKey = SampleGroove(face, h + V3.Dot(keyL, U) * step, s + V3.Dot(keyL, vv) * step, lod, 0, 0, 1);
+            selfShadow = Math.Clamp((g.Depth - towardKey.Depth) * 2, 0, 1) * detail;
+            occlusion *= 1 - 0.35 * selfShadow;
         }
 
         var col = V3.Lerp(SampleBody(lodC, h, s), ink, g.Ink);
@@ -494,11 +494,11 @@ public sealed class DieRenderer {
         var lin = baseLin * diffEnv.Sample(uvN) * (1 - fc) + V3.Lerp(bodyEnv.Sample(uvR), inkEnv.Sample(uvR), g.Ink) * fc;
         lin += baseLin * V3.Lerp(GROUND, SKY, 0.5 * nm.Y + 0.5) * (1.0 / Math.PI);
 
-        lin *= concealMul;
+        lin *= occlusion;
         var ndl = V3.Dot(nm, KEY_V);
         var key = 0.0; var kdl = 0.0; var kdh = 0.0;
         if (ndl > 0) {
-            key = ndl * KEY * (1 - EXPOSURE * stud2);
+            key = ndl * KEY * (1 - EXPOSURE * selfShadow);
             var hv = (KEY_V + view).Norm();
             kdh = Math.Max(V3.Dot(nm, hv), 0);
             kdl = Math.Max(V3.Dot(view, hv), 0);
@@ -611,8 +611,8 @@ public sealed class DieRenderer {
                     var hit = Hit(mT * rd);
                     if (hit > 0)
                     {
-                        var px3 = Shade(lo + mT * rd * hit, m, mT, keyL, -rd, hit * perT);
-                        row[x] = 0xFF000000u | (uint)px3.X << 16 | (uint)px3.Y << 8 | (uint)px3.Z;
+                        var shaded = Shade(lo + mT * rd * hit, m, mT, keyL, -rd, hit * perT);
+                        row[x] = 0xFF000000u | (uint)shaded.X << 16 | (uint)shaded.Y << 8 | (uint)shaded.Z;
                         continue;
                     }
                 }
@@ -632,10 +632,10 @@ public sealed class DieRenderer {
                 {
                     var sq = Ray(x + 0.5, y + 0.5);
                     var ql = mT * sq;
-                    var thit2 = kind.Cube ? Hit(ql) : -1;
-                    if (thit2 <= 0) { sq = Ray(x + SUB[0].Dx, y + SUB[0].Dy); ql = mT * sq; thit2 = ss[0]; }
-                    var px5 = Shade(lo + ql * thit2, m, mT, keyL, -sq, thit2 * perT);
-                    row[x] = 0xFF000000u | (uint)px5.X << 16 | (uint)px5.Y << 8 | (uint)px5.Z;
+                    var centerHit = kind.Cube ? Hit(ql) : -1;
+                    if (centerHit <= 0) { sq = Ray(x + SUB[0].Dx, y + SUB[0].Dy); ql = mT * sq; centerHit = ss[0]; }
+                    var shaded = Shade(lo + ql * centerHit, m, mT, keyL, -sq, centerHit * perT);
+                    row[x] = 0xFF000000u | (uint)shaded.X << 16 | (uint)shaded.Y << 8 | (uint)shaded.Z;
                     continue;
                 }
                 for (var s = 0; s < 4; s++)
@@ -656,16 +656,16 @@ public sealed class DieRenderer {
                             var pp = TILT.T * (o + q * tt);
                             if (Math.Abs(pp.X) <= 2 && Math.Abs(pp.Z) <= 2)
                             {
-                                var a2 = 0.0;
+                                var shadow = 0.0;
                                 var rr = Math.Sqrt(pp.X * pp.X + pp.Z * pp.Z) / blobR;
-                                if (rr < 1) a2 = (rr < 0.45 ? 0.5 - 0.3 * rr / 0.45 : 0.2 * (1 - rr) / 0.55) * blobA;
+                                if (rr < 1) shadow = (rr < 0.45 ? 0.5 - 0.3 * rr / 0.45 : 0.2 * (1 - rr) / 0.55) * blobA;
                                 if (inS)
                                 {
-                                    var div = kind.Cube ? (Pixel: rwT * (pp - cw), Ray: rwT * KEY_J[s]) : default;
-                                    var onPip = kind.Cube ? (NearBall(div.Pixel, div.Ray) && Box(div.Pixel, div.Ray) > 0) : Inside(shadows![s], pp.X, pp.Z);
-                                    if (onPip) a2 += 0.12 * (1 - a2);
+                                    var local = kind.Cube ? (Pixel: rwT * (pp - cw), Ray: rwT * KEY_J[s]) : default;
+                                    var shadowed = kind.Cube ? (NearBall(local.Pixel, local.Ray) && Box(local.Pixel, local.Ray) > 0) : Inside(shadows![s], pp.X, pp.Z);
+                                    if (shadowed) shadow += 0.12 * (1 - shadow);
                                 }
-                                a += a2 * 255;
+                                a += shadow * 255;
                             }
                         }
                     }
