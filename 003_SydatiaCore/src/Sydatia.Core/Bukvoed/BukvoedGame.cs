@@ -1,6 +1,7 @@
 namespace Sydatia.Core.Bukvoed;
 
 using System.Reflection;
+using System.Text;
 
 public sealed class BukvoedGame : Game<BukvoedMove>
 {
@@ -151,7 +152,7 @@ public sealed class BukvoedGame : Game<BukvoedMove>
         var ws = new List<string>();
         foreach (var (start, d) in found)
         {
-            var w = new System.Text.StringBuilder();
+            var w = new StringBuilder();
             int sum = 0, mul = 1;
             int c = start;
             while (true)

@@ -16,7 +16,7 @@ public sealed class LiarView
     public int Turn { get; set; }
     public List<int> MyDice { get; set; } = new();
     public int Total { get; set; }
-    public int[] Counts { get; set; } = System.Array.Empty<int>();
+    public int[] Counts { get; set; } = Array.Empty<int>();
     public int BidCount { get; set; }
     public int BidFace { get; set; }
     public int Bidder { get; set; } = -1;

@@ -25,7 +25,7 @@ public sealed class MafiaGame : Game<MafiaMove>
     public string News { get; private set; } = "";
 
     private DateTime deadline;
-    public System.Func<DateTime> Clock = () => DateTime.UtcNow;
+    public Func<DateTime> Clock = () => DateTime.UtcNow;
 
     // Night actions for this night (-1 = not chosen yet).
     private readonly int[] target;          // who each active role points at
@@ -39,7 +39,7 @@ public sealed class MafiaGame : Game<MafiaMove>
     private int lastHealed = -1, lastVisited = -1;
     private List<int>? between;             // tie → only between the leaders
 
-    public MafiaGame(string[] names, System.Random rng, int[] choices) : base(names)
+    public MafiaGame(string[] names, Random rng, int[] choices) : base(names)
     {
         int n = N;
         var extra = new List<Role>();
@@ -122,8 +122,8 @@ public sealed class MafiaGame : Game<MafiaMove>
     private void Dawn()
     {
         // The putana's visit comes first: whoever she visits does nothing tonight.
-        int p1 = Enumerable.Range(0, N).FirstOrDefault(i => Alive[i] && Roles[i] == Role.Putana, -1);
-        int visited = p1 >= 0 ? target[p1] : -1;
+        int putana = Enumerable.Range(0, N).FirstOrDefault(i => Alive[i] && Roles[i] == Role.Putana, -1);
+        int visited = putana >= 0 ? target[putana] : -1;
         lastVisited = visited;
         // Healing: the doctor's patient survives (if the doctor is alive and not visited).
         int doc = Enumerable.Range(0, N).FirstOrDefault(i => Alive[i] && Roles[i] == Role.Doctor, -1);
@@ -262,7 +262,7 @@ public sealed class MafiaGame : Game<MafiaMove>
 
     private int Left => Math.Max(0, (int)Math.Ceiling((deadline - Clock()).TotalSeconds));
 
-    public override MafiaMove? Bot(int p, System.Random rng)
+    public override MafiaMove? Bot(int p, Random rng)
     {
         if (!Alive[p]) return null;
         var alive = Enumerable.Range(0, N).Where(i => Alive[i] && i != p).ToList();

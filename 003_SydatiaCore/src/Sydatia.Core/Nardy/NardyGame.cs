@@ -241,8 +241,8 @@ public sealed class NardyGame : Game<NardyMove>
             foreach (var x in Legal().Where(x => x.From == at).ToList())
             {
                 List<int> d = [.. dice, x.Die];
-                if (!best.TryGetValue((start, x.To), out var best0) || best0.Dice.Count > d.Count
-                    || (best0.Dice.Count == d.Count && best0.Dice[0] > d[0]))
+                if (!best.TryGetValue((start, x.To), out var found) || found.Dice.Count > d.Count
+                    || (found.Dice.Count == d.Count && found.Dice[0] > d[0]))
                     best[(start, x.To)] = new() { From = start, To = x.To, Dice = d };
                 if (x.To != -2)
                 {
@@ -254,11 +254,11 @@ public sealed class NardyGame : Game<NardyMove>
                 }
             }
         }
-        var savedL = legalCache;
+        var savedLegal = legalCache;
         if (!Finished && Rolled)
             foreach (var s in Legal().Select(x => x.From).Distinct().ToList())
                 Walk(s, s, []);
-        legalCache = savedL;
+        legalCache = savedLegal;
         return pathsCache = [.. best.Values];
     }
 

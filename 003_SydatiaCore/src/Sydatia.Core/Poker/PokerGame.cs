@@ -121,7 +121,7 @@ public sealed class PokerGame : Game<PokerMove>
     private bool waiting, awarded;
     private int hands, checks;
     private readonly Random rng;
-    private readonly int sb0, every;
+    private readonly int startSb, every;
     private int sb, bb, ante;
     private readonly double mult;
     private readonly bool anteOn;
@@ -138,13 +138,13 @@ public sealed class PokerGame : Game<PokerMove>
     {
         if (N < 2) throw new ArgumentOutOfRangeException(nameof(names));
         this.rng = rng;
-        sb0 = Sbs[choices[1]];
+        startSb = Sbs[choices[1]];
         every = Every[choices[2]];
         mult = Mults[choices[3]];
         anteOn = choices[4] == 1;
-        var s0 = Stacks[choices[0]] * sb0 * 2;
-        Total = s0 * N;
-        Chips = Enumerable.Repeat(s0, N).ToArray();
+        var stack = Stacks[choices[0]] * startSb * 2;
+        Total = stack * N;
+        Chips = Enumerable.Repeat(stack, N).ToArray();
         Hole = Enumerable.Range(0, N).Select(_ => new List<Card>()).ToArray();
         Folded = new bool[N]; AllIn = new bool[N]; Out = new bool[N]; InHand = new bool[N];
         Bet = new int[N]; Contrib = new int[N]; acted = new bool[N];
@@ -229,7 +229,7 @@ public sealed class PokerGame : Game<PokerMove>
         waiting = false;
         hands++;
         int lvl = (hands - 1) / every;
-        sb = Nice(sb0 * Math.Pow(mult, lvl));
+        sb = Nice(startSb * Math.Pow(mult, lvl));
         bb = sb * 2;
         ante = anteOn ? Math.Max(1, bb / 10) : 0;
         dealer = Next(dealer, Seated);
@@ -716,7 +716,7 @@ public sealed class PokerGame : Game<PokerMove>
         int need = 5 - Board.Count + 2 * opp;
         double wins = 0;
         var best = new List<Card>(7);
-        var opp1 = new List<Card>(7);
+        var rival = new List<Card>(7);
         for (int sim = 0; sim < sims; sim++)
         {
             // take the needed cards from the front of a shuffled pile
@@ -731,11 +731,11 @@ public sealed class PokerGame : Game<PokerMove>
             int theirs = 0, ties = 0;
             for (int o = 0; o < opp; o++)
             {
-                opp1.Clear();
-                opp1.Add(rest[5 - Board.Count + 2 * o]);
-                opp1.Add(rest[6 - Board.Count + 2 * o]);
-                opp1.AddRange(extra);
-                int s = Hands.Eval(opp1);
+                rival.Clear();
+                rival.Add(rest[5 - Board.Count + 2 * o]);
+                rival.Add(rest[6 - Board.Count + 2 * o]);
+                rival.AddRange(extra);
+                int s = Hands.Eval(rival);
                 if (s > theirs) { theirs = s; ties = 0; }
                 if (s == theirs) ties++;
             }
@@ -805,7 +805,7 @@ public sealed class PokerGame : Game<PokerMove>
             CanRaise = myTurn && MayRaise(me),
             Reveal = Reveal,
             Won = [.. won],
-            HandNames = Enumerable.Range(0, N).Select(p => shown[p] && Reveal ? Hands.Describe(Hands.Eval([.. Hole[p], .. Board])) : (string?)null).ToArray(),
+            HandNames = Enumerable.Range(0, N).Select(p => shown[p] && Reveal ? Hands.Describe(Hands.Eval([.. Hole[p], .. Board])) : null).ToArray(),
             MyHand = InHand[me] && Board.Count >= 3 ? Hands.Describe(Hands.Eval([.. Hole[me], .. Board])) : null,
             Sb = sb,
             Bb = bb,

@@ -124,17 +124,17 @@ public sealed class NonogramGame : SoloGame<NonoMove>
             }
             var len = clue[block];
             var rest = clue.Skip(block + 1).Sum() + clue.Length - block - 1;
-            for (var from2 = from; from2 + len + rest <= n; from2++)
+            for (var start = from; start + len + rest <= n; start++)
             {
-                if (from2 > from && known[from2 - 1] == 1) break;  // закрашенную клетку левее блока уже не покрыть
+                if (start > from && known[start - 1] == 1) break;  // закрашенную клетку левее блока уже не покрыть
                 var fits = true;
-                for (var x = from2; x < from2 + len && fits; x++) if (known[x] == 0) fits = false;
-                if (fits && from2 + len < n && known[from2 + len] == 1) fits = false;
+                for (var x = start; x < start + len && fits; x++) if (known[x] == 0) fits = false;
+                if (fits && start + len < n && known[start + len] == 1) fits = false;
                 if (!fits) continue;
-                for (var x = from; x < from2; x++) cur[x] = 0;
-                for (var x = from2; x < from2 + len; x++) cur[x] = 1;
-                if (from2 + len < n) cur[from2 + len] = 0;
-                Rec(block + 1, Math.Min(n, from2 + len + 1));
+                for (var x = from; x < start; x++) cur[x] = 0;
+                for (var x = start; x < start + len; x++) cur[x] = 1;
+                if (start + len < n) cur[start + len] = 0;
+                Rec(block + 1, Math.Min(n, start + len + 1));
             }
         }
         Rec(0, 0);
