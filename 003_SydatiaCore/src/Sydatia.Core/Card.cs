@@ -9,7 +9,7 @@ public readonly record struct Card(int Rank, int Suit)
     static readonly string[] SuitChars = { "♠", "♣", "♦", "♥" };
 
     [JsonIgnore] public bool IsRed => Suit >= 2;
-    [JsonIgnore] public string RankText => Rank switch { 11 => "J", 12 => "Q", 13 => "K", 14 => "A", _ => Rank.ToString() };
+    [JsonIgnore] public string RankText => Rank switch { Jack => "J", Queen => "Q", King => "K", Ace => "A", _ => Rank.ToString() };
     [JsonIgnore] public string SuitText => SuitChars[Suit];
 
     public static string SuitName(int s) => SuitChars[s];

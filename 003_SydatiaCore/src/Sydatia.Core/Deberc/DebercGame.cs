@@ -51,7 +51,7 @@ namespace Sydatia.Core.Deberc
             Array.Clear(tricksWon); Array.Clear(trickPoints); Array.Clear(bellaAnnounced);
             trick.Clear(); lastTrick.Clear(); sequences = Array.Empty<Card[]>();
             Trump = lastTaker = sequenceSeat = -1; Declarer = -1;
-            Phase = DebercPhase.Upcard; Turn = FirstHand; DealCards(6);
+            Phase = DebercPhase.Upcard; Turn = FirstHand; DealCards(InitialCards);
             Upcard = TakeTop();
             Log = $"Сдача {Deal} · {Names[Turn]} начинает торговлю"; Pause = 1200;
         }
@@ -94,7 +94,7 @@ namespace Sydatia.Core.Deberc
         {
             if (suit is < 0 or > 3 || Phase == DebercPhase.Upcard != (suit == Upcard.Suit))
                 return "Эту масть сейчас нельзя заказать";
-            Declarer = seat; Trump = suit; DealCards(3);
+            Declarer = seat; Trump = suit; DealCards(CardsPerPlayer - InitialCards);
             for (var s = 0; s < N; s++) hasBella[s] = HasBella(s);
             Turn = FirstHand; Phase = DebercPhase.Play; Pause = 1000;
             Log = Names[seat] + " играет " + Card.SuitName(Trump);

@@ -76,7 +76,7 @@ public sealed class DurakGame : Game<DurakMove>
         }
         StartBout();
         Log = "Козырь " + TrumpCard.SuitText + ". Ходит " + Names[Attacker];
-        Pause = 1500 + N * 6 * 110;                // колоду раздают на игре
+        Pause = 1500 + N * HandSize * 110;                // колоду раздают на игре
     }
 
     public DurakGame(List<Card>[] hands, List<Card> deck, Card trump, int attacker) : base(Enumerable.Range(0, hands.Length).Select(i => "P" + i).ToArray())
@@ -274,12 +274,12 @@ public sealed class DurakGame : Game<DurakMove>
     public override SeatInfo Seat(int i)
     {
         bool att = !Finished && Attacker == i, def = !Finished && Defender == i;
-        bool out_ = Deck.Count == 0 && Hands[i].Count == 0;
+        bool isOut = Deck.Count == 0 && Hands[i].Count == 0;
         string? badge = null, col = null;
-        if (out_) { badge = "вышел"; col = "#55606A"; }
+        if (isOut) { badge = "вышел"; col = "#55606A"; }
         else if (att) { badge = "ходит"; col = "#E9A93A"; }
         else if (def) { badge = Taking ? "берёт" : "отбивается"; col = "#D9534F"; }
         else if (Passed.Contains(i)) { badge = "бито ✓"; col = "#3E9C6B"; }
-        return new SeatInfo { Sub = Words.Cards(Hands[i].Count), Badge = badge, BadgeColor = col, Active = att || def, Out = out_ };
+        return new SeatInfo { Sub = Words.Cards(Hands[i].Count), Badge = badge, BadgeColor = col, Active = att || def, Out = isOut };
     }
 }

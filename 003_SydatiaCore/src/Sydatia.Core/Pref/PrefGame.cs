@@ -40,9 +40,9 @@ public sealed class PrefGame : Game<PrefMove>
     // Торговля
     public int HighBid { get; private set; } = -1;
     public int HighBy { get; private set; } = -1;
-    public bool[] Passed { get; } = new bool[3];
-    readonly bool[] hasBid = new bool[3];
-    public string[] Said { get; } = new string[3];
+    public bool[] Passed { get; } = new bool[Players];
+    readonly bool[] hasBid = new bool[Players];
+    public string[] Said { get; } = new string[Players];
 
     // Игра
     public int Declarer { get; private set; } = -1;
@@ -51,21 +51,21 @@ public sealed class PrefGame : Game<PrefMove>
     public int PassRun { get; private set; }
     public int RaspMult => Math.Min(3, PassRun);
 
-    public string[] WhistSay { get; } = new string[3];
-    public bool[] Whisting { get; } = new bool[3];
+    public string[] WhistSay { get; } = new string[Players];
+    public bool[] Whisting { get; } = new bool[Players];
     public bool OpenWhist { get; private set; }
     bool choosingOpen;
 
     public List<PrefTrickCard> Trick { get; } = new();
     public List<PrefTrickCard> LastTrick { get; private set; } = new();
     public int LastTaker { get; private set; } = -1;
-    public int[] Tricks { get; } = new int[3];
+    public int[] Tricks { get; } = new int[Players];
     public int TricksPlayed => Tricks.Sum();
     public int CardsInPlay => Hands.Sum(h => h.Count) + Prikup.Count + Discards.Count + Trick.Count + played;
 
-    public int[] Pulya { get; } = new int[3];
-    public int[] Gora { get; } = new int[3];
-    public int[,] Whists { get; } = new int[3, 3];
+    public int[] Pulya { get; } = new int[Players];
+    public int[] Gora { get; } = new int[Players];
+    public int[,] Whists { get; } = new int[Players, Players];
 
     readonly Random rng;
     int played;
@@ -88,7 +88,7 @@ public sealed class PrefGame : Game<PrefMove>
         var deck = Card.Deck(7, rng);
         foreach (var h in Hands) h.Clear();
         Prikup.Clear(); Discards.Clear();
-        for (int i = 0; i < 30; i++) Hands[(Dealer + 1 + i) % 3].Add(deck[i]);
+        for (int i = 0; i < 30; i++) Hands[(Dealer + 1 + i) % Players].Add(deck[i]);
         Prikup.AddRange(deck.Skip(30));
         played = 0;
         Array.Clear(Passed); Array.Clear(hasBid); Array.Clear(Said);
@@ -353,7 +353,7 @@ public sealed class PrefGame : Game<PrefMove>
             return;
         }
 
-        var parts2 = new List<string>();
+        var contractParts = new List<string>();
         int d = Declarer, cost = Cost(Contract), dTricks = Tricks[d];
 
         if (Contract == Mizer)
@@ -361,14 +361,14 @@ public sealed class PrefGame : Game<PrefMove>
             if (dTricks == 0)
             {
                 Pulya[d] += cost;
-                parts2.Add($"{Names[d]} сыграл мизер: +{cost} в пулю");
+                contractParts.Add($"{Names[d]} сыграл мизер: +{cost} в пулю");
             }
             else
             {
                 Gora[d] += cost * dTricks;
-                parts2.Add($"{Names[d]} поймали на мизере ({Words.Plural(dTricks, "взятка", "взятки", "взяток")}): {cost * dTricks} в гору");
+                contractParts.Add($"{Names[d]} поймали на мизере ({Words.Plural(dTricks, "взятка", "взятки", "взяток")}): {cost * dTricks} в гору");
             }
-            EndDeal(string.Join(". ", parts2));
+            EndDeal(string.Join(". ", contractParts));
             return;
         }
 
@@ -377,12 +377,12 @@ public sealed class PrefGame : Game<PrefMove>
         if (under == 0)
         {
             Pulya[d] += cost;
-            parts2.Add($"{Names[d]} сыграл {BidName(Contract)}: +{cost} в пулю");
+            contractParts.Add($"{Names[d]} сыграл {BidName(Contract)}: +{cost} в пулю");
         }
         else
         {
             Gora[d] += cost * under;
-            parts2.Add($"{Names[d]} без {under}: {cost * under} в гору");
+            contractParts.Add($"{Names[d]} без {under}: {cost * under} в гору");
             for (int q = 0; q < Players; q++)
                 if (q != d) Whists[q, d] += cost * under;
         }
@@ -400,7 +400,7 @@ public sealed class PrefGame : Game<PrefMove>
                 if (under == 0 && mustMore > 0)
                 {
                     Gora[q] += cost / 2 * mustMore;
-                    parts2.Add($"{Names[q]} недобрал на висте: {cost / 2 * mustMore} в гору");
+                    contractParts.Add($"{Names[q]} недобрал на висте: {cost / 2 * mustMore} в гору");
                 }
             }
         }
@@ -412,11 +412,11 @@ public sealed class PrefGame : Game<PrefMove>
             if (under == 0 && mustMore > 0)
             {
                 Gora[q] += cost / 2 * mustMore;
-                parts2.Add($"{Names[q]} недобрал на висте: {cost / 2 * mustMore} в гору");
+                contractParts.Add($"{Names[q]} недобрал на висте: {cost / 2 * mustMore} в гору");
             }
         }
 
-        EndDeal(string.Join(". ", parts2));
+        EndDeal(string.Join(". ", contractParts));
     }
 
     void EndDeal(string text)
@@ -491,11 +491,11 @@ public sealed class PrefGame : Game<PrefMove>
         {
             var ranks = g.Select(c => c.Rank).OrderByDescending(x => x).ToList();
             int len = ranks.Count;
-            if (ranks.Contains(14)) total += 1;
-            if (ranks.Contains(13) && len >= 2) total += ranks.Contains(14) ? .9 : .6;
-            if (ranks.Contains(12) && len >= 3) total += .4;
+            if (ranks.Contains(Card.Ace)) total += 1;
+            if (ranks.Contains(Card.King) && len >= 2) total += ranks.Contains(Card.Ace) ? .9 : .6;
+            if (ranks.Contains(Card.Queen) && len >= 3) total += .4;
             if (g.Key == trump) total += Math.Max(0, len - 3) + (len >= 4 ? .3 : 0);
-            else if (trump < 0 && ranks.Contains(14) && len >= 5) total += len - 4;
+            else if (trump < 0 && ranks.Contains(Card.Ace) && len >= 5) total += len - 4;
         }
         return total;
     }
@@ -524,7 +524,7 @@ public sealed class PrefGame : Game<PrefMove>
                 if (HighBid == Mizer)
                     return new PrefMove { Kind = PKind.Discard, Value = Mizer, Cards = all.OrderByDescending(c => c.Rank).Take(2).ToList() };
                 int s = BestSuit(all);
-                var discard = all.OrderBy(c => c.Suit == s ? 1 : 0).ThenBy(c => c.Rank == 14 ? 1 : 0).ThenBy(c => all.Count(x => x.Suit == c.Suit)).ThenBy(c => c.Rank).Take(2).ToList();
+                var discard = all.OrderBy(c => c.Suit == s ? 1 : 0).ThenBy(c => c.Rank == Card.Ace ? 1 : 0).ThenBy(c => all.Count(x => x.Suit == c.Suit)).ThenBy(c => c.Rank).Take(2).ToList();
                 var rest = all.Except(discard).ToList();
                 int suit = s < 0 ? 4 : s;
                 int dc = Math.Clamp((int)Math.Floor(Estimate(rest, s) + 0.3), 6, 10);
@@ -579,7 +579,7 @@ public sealed class PrefGame : Game<PrefMove>
         }
 
         if (Trick.Count == 0 && lead < 0)
-            return legal.FirstOrDefault(c => c.Rank == 14) is { Rank: 14 } ace ? ace : legal.OrderBy(c => c.Rank).First();
+            return legal.FirstOrDefault(c => c.Rank == Card.Ace) is { Rank: Card.Ace } ace ? ace : legal.OrderBy(c => c.Rank).First();
 
         bool give = winning != null && hand != Declarer && winning.Seat != Declarer && !Raspasy;
         var win = legal.Where(Wins)

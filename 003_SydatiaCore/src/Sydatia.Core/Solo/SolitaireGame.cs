@@ -42,7 +42,7 @@ public abstract class SolitaireGame : SoloGame<SolMove>
     }
 
     /// <summary>Старшинство карты в пасьянсе: туз – единица.</summary>
-    public static int R(Card c) => c.Rank == 14 ? 1 : c.Rank;
+    public static int R(Card c) => c.Rank == Card.Ace ? 1 : c.Rank;
 
     /// <summary><c>decks</c> колод, перетасованных по номеру раздачи:
     /// один номер – одна и та же раздача.</summary>

@@ -54,8 +54,8 @@ public sealed class ThousandView
 /// </summary>
 public sealed class ThousandGame : Game<ThousandMove>
 {
-    public static int Points(Card c) => c.Rank switch { 14 => 11, 10 => 10, 13 => 4, 12 => 3, 11 => 2, _ => 0 };
-    public static int Order(Card c) => c.Rank switch { 14 => 6, 10 => 5, 13 => 4, 12 => 3, 11 => 2, _ => 1 };
+    public static int Points(Card c) => c.Rank switch { Card.Ace => 11, Card.Ten => 10, Card.King => 4, Card.Queen => 3, Card.Jack => 2, _ => 0 };
+    public static int Order(Card c) => c.Rank switch { Card.Ace => 6, Card.Ten => 5, Card.King => 4, Card.Queen => 3, Card.Jack => 2, _ => 1 };
     private static readonly int[] MarriageValue = { 40, 60, 80, 100 };
     public static int MarriagePoints(int suit) => MarriageValue[suit];
 
@@ -89,18 +89,18 @@ public sealed class ThousandGame : Game<ThousandMove>
     public int Discarded { get; private set; }
     public List<Card>[] Hands { get; } = { new(), new(), new() };
     public List<Card> Prikup { get; } = new();
-    public bool[] Passed { get; } = new bool[3];
-    public bool[] Got { get; } = new bool[3];
+    public bool[] Passed { get; } = new bool[Players];
+    public bool[] Got { get; } = new bool[Players];
     public int Trump { get; private set; } = -1;
     public List<TrickCard> Trick { get; } = new();
     public List<TrickCard> LastTrick { get; private set; } = new();
     public int LastTaker { get; private set; } = -1;
-    public int[] Scores { get; } = new int[3];
-    public int[] Taken { get; } = new int[3];
-    public int[] Tricks { get; } = new int[3];
-    public int[] Marr { get; } = new int[3];
-    public int[] Bolts { get; } = new int[3];
-    public int[] Barrel { get; } = new int[3];
+    public int[] Scores { get; } = new int[Players];
+    public int[] Taken { get; } = new int[Players];
+    public int[] Tricks { get; } = new int[Players];
+    public int[] Marr { get; } = new int[Players];
+    public int[] Bolts { get; } = new int[Players];
+    public int[] Barrel { get; } = new int[Players];
     public List<int[]> History { get; } = new();
 
     private void NewDeal()
@@ -109,7 +109,7 @@ public sealed class ThousandGame : Game<ThousandMove>
         var cards = Card.Deck(9, rng);
         foreach (var h in Hands) h.Clear();
         Prikup.Clear();
-        for (var i = 0; i < 21; i++) Hands[(Dealer + 1 + i) % 3].Add(cards[i]);
+        for (var i = 0; i < 21; i++) Hands[(Dealer + 1 + i) % Players].Add(cards[i]);
         Prikup.AddRange(cards.Skip(21));
         Discarded = 0;
         Array.Clear(Passed);
@@ -121,18 +121,18 @@ public sealed class ThousandGame : Game<ThousandMove>
         Trump = -1;
         Contract = 0;
         Phase = TPhase.Bidding;
-        Bidder = (Dealer + 1) % 3;
+        Bidder = (Dealer + 1) % Players;
         Bid = 100;
         Turn = Next(Bidder);
         Log = $"Сдача {Deal}. {Names[Bidder]} обязан: 100";
     }
 
-    private int Next(int p) => (p + 1) % 3;
+    private int Next(int p) => (p + 1) % Players;
     private int NextBidder(int p)
     {
-        for (var i = 1; i <= 3; i++)
+        for (var i = 1; i <= Players; i++)
         {
-            var q = (p + i) % 3;
+            var q = (p + i) % Players;
             if (!Passed[q]) return q;
         }
         return p;
@@ -174,7 +174,7 @@ public sealed class ThousandGame : Game<ThousandMove>
             case TPhase.Giving:
                 if (p != Declarer) return "Карты раздаёт " + Names[Declarer];
                 if (m.Kind != TKind.Give) return "Отдай по карте двум другим";
-                if (m.To < 0 || m.To >= 3 || m.To == p) return "Кому отдать?";
+                if (m.To < 0 || m.To >= Players || m.To == p) return "Кому отдать?";
                 if (Got[m.To]) return Names[m.To] + " уже получил карту";
                 if (!Hands[p].Remove(m.Card)) return "Нет такой карты";
                 Hands[m.To].Add(m.Card);
@@ -217,7 +217,7 @@ public sealed class ThousandGame : Game<ThousandMove>
 
     public List<Card> MarriageCards(int p) =>
         Phase == TPhase.Play && p == Turn && Trick.Count == 0 && Tricks[p] > 0
-            ? Hands[p].Where(c => c.Rank is 12 or 13 && Hands[p].Contains(new Card(c.Rank == 12 ? 13 : 12, c.Suit))).ToList()
+            ? Hands[p].Where(c => c.Rank is Card.Queen or Card.King && Hands[p].Contains(new Card(c.Rank == Card.Queen ? Card.King : Card.Queen, c.Suit))).ToList()
             : new List<Card>();
 
     private string? PlayCard(int p, ThousandMove m)
@@ -242,7 +242,7 @@ public sealed class ThousandGame : Game<ThousandMove>
         Hands[p].Remove(m.Card);
         Trick.Add(new TrickCard { Seat = p, Card = m.Card });
         Log = m.Marriage ? $"{Names[p]}: марьяж {Card.SuitName(Trump)} +{MarriagePoints(Trump)}, козырь {Card.SuitName(Trump)}" : $"{Names[p]}: {m.Card}";
-        if (Trick.Count < 3)
+        if (Trick.Count < Players)
         {
             Turn = Next(p);
             return null;
@@ -270,7 +270,7 @@ public sealed class ThousandGame : Game<ThousandMove>
     {
         var decl = Declarer;
         var lines = new List<string>();
-        for (var p = 0; p < 3; p++)
+        for (var p = 0; p < Players; p++)
         {
             var total = Taken[p] + Marr[p];
             if (p == decl)
@@ -301,7 +301,7 @@ public sealed class ThousandGame : Game<ThousandMove>
             Scores[p] += add;
             lines.Add($"{Names[p]}: +{add}");
         }
-        for (var p = 0; p < 3; p++)
+        for (var p = 0; p < Players; p++)
         {
             if (Scores[p] is -555 or 555)
             {
@@ -323,11 +323,11 @@ public sealed class ThousandGame : Game<ThousandMove>
         var log = string.Join(". ", lines);
         Log = log;
         Pause = 4500;
-        var leader = Enumerable.Range(0, 3).OrderByDescending(p => Scores[p]).First();
+        var leader = Enumerable.Range(0, Players).OrderByDescending(p => Scores[p]).First();
         if (Scores[leader] >= WinScore)
         {
             Win($"{Names[leader]} набрал {Scores[leader]}! Итог: " +
-                string.Join(", ", Enumerable.Range(0, 3).Select(p => $"{Names[p]} {Scores[p]}")),
+                string.Join(", ", Enumerable.Range(0, Players).Select(p => $"{Names[p]} {Scores[p]}")),
                 leader);
             return;
         }
@@ -341,8 +341,8 @@ public sealed class ThousandGame : Game<ThousandMove>
     {
         var s = hand.Sum(Points);
         for (var suit = 0; suit < 4; suit++)
-            if (hand.Contains(new Card(12, suit)) && hand.Contains(new Card(13, suit))) s += MarriagePoints(suit);
-        s += hand.Count(c => c.Rank == 14) * 10;
+            if (hand.Contains(new Card(Card.Queen, suit)) && hand.Contains(new Card(Card.King, suit))) s += MarriagePoints(suit);
+        s += hand.Count(c => c.Rank == Card.Ace) * 10;
         return s + 25; // прикуп
     }
 
@@ -357,9 +357,9 @@ public sealed class ThousandGame : Game<ThousandMove>
                     ? new ThousandMove { Kind = TKind.Bid, Value = Bid + 5 }
                     : new ThousandMove { Kind = TKind.Pass };
             case TPhase.Giving:
-                var to = Enumerable.Range(0, 3).First(q => q != p && !Got[q]);
-                var keep = Hands[p].Where(c => c.Rank is 12 or 13 && Hands[p].Contains(
-                    new Card(c.Rank == 12 ? 13 : 12, c.Suit))).ToHashSet();
+                var to = Enumerable.Range(0, Players).First(q => q != p && !Got[q]);
+                var keep = Hands[p].Where(c => c.Rank is Card.Queen or Card.King && Hands[p].Contains(
+                    new Card(c.Rank == Card.Queen ? Card.King : Card.Queen, c.Suit))).ToHashSet();
                 var give = Hands[p].Where(c => !keep.Contains(c)).OrderBy(Points).ThenBy(Order).FirstOrDefault();
                 if (give == default) give = Hands[p].OrderBy(Points).First();
                 return new ThousandMove { Kind = TKind.Give, Card = give, To = to };
@@ -374,7 +374,7 @@ public sealed class ThousandGame : Game<ThousandMove>
                         Card = mar.OrderByDescending(c => MarriagePoints(c.Suit)).ThenBy(c => c.Rank).First() };
                 if (Trick.Count == 0)
                 {
-                    var ace = legal.FirstOrDefault(c => c.Rank == 14);
+                    var ace = legal.FirstOrDefault(c => c.Rank == Card.Ace);
                     return new ThousandMove { Kind = TKind.Play, Card = ace != default ? ace : legal.OrderBy(Points).ThenBy(Order).First() };
                 }
                 var lead = Trick[0].Card.Suit;
