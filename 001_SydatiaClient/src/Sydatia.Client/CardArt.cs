@@ -127,9 +127,9 @@ internal static class CardArt
         root.Children.Add(Index(c, ink, false));
         root.Children.Add(Index(c, ink, true));
 
-        if (c.Rank <= 10)
+        if (c.Rank <= Card.Ten)
             root.Children.Add(Pips(c, ink));
-        else if (c.Rank == 14)
+        else if (c.Rank == Card.Ace)
             // Туз: один крупный знак масти посередине.
             root.Children.Add(new TextBlock
             { Text = c.SuitText, FontSize = 50, HorizontalAlignment = HorizontalAlignment.Center,
@@ -142,8 +142,8 @@ internal static class CardArt
             frames.Children.Add(new Border { Margin = new Thickness(2.5), CornerRadius = new CornerRadius(3), BorderBrush = ink, BorderThickness = new Thickness(0.5) });
             var col = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
             // Король — с короной.
-            if (c.Rank == 13) col.Children.Add(new Path { Data = Crown, Fill = CrownGold, Width = 20, Height = 11, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 1) });
-            col.Children.Add(new TextBlock { Text = c.RankText, FontFamily = Serif, FontSize = c.Rank == 13 ? 34 : 38, FontWeight = FontWeights.Bold, Foreground = ink, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, -5, 0, 3) });
+            if (c.Rank == Card.King) col.Children.Add(new Path { Data = Crown, Fill = CrownGold, Width = 20, Height = 11, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 1) });
+            col.Children.Add(new TextBlock { Text = c.RankText, FontFamily = Serif, FontSize = c.Rank == Card.King ? 34 : 38, FontWeight = FontWeights.Bold, Foreground = ink, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, -5, 0, 3) });
             col.Children.Add(SuitMark(c, 18, ink));
             frames.Children.Add(col);
             root.Children.Add(frames);
@@ -158,10 +158,10 @@ internal static class CardArt
     {
         var stack = new StackPanel
         {
-            Margin = new Thickness(c.Rank == 10 ? 3 : 4, 3, 0, 0),
+            Margin = new Thickness(c.Rank == Card.Ten ? 3 : 4, 3, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
         };
-        stack.Children.Add(new TextBlock { Text = c.RankText, FontFamily = Serif, FontSize = c.Rank == 10 ? 15 : 17, FontWeight = FontWeights.Bold, Foreground = ink, HorizontalAlignment = HorizontalAlignment.Center });
+        stack.Children.Add(new TextBlock { Text = c.RankText, FontFamily = Serif, FontSize = c.Rank == Card.Ten ? 15 : 17, FontWeight = FontWeights.Bold, Foreground = ink, HorizontalAlignment = HorizontalAlignment.Center });
         stack.Children.Add(new TextBlock { Text = c.SuitText, FontFamily = SuitFamily, FontSize = IndexSuitSize, Foreground = ink, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, -3, 0, 0) });
         var wrap = new Grid { Width = W, Height = H };
         wrap.Children.Add(stack);
@@ -188,7 +188,7 @@ internal static class CardArt
         double[] xs = { 0.2, 0.5, 0.8 }, v2 = { .215, .405, .595, .785 };
         var pts = new List<(double X, double Y)>();
         void Col(double x, double[] ys) { foreach (var y in ys) pts.Add((x, y)); }
-        bool f = c.Rank >= 9;
+        bool f = c.Rank >= Card.Nine;
         const double L = 0.36, C = 0.5, R = 1 - L;
         double fs = f ? 17 : 20;   // у 9 и 10 знаки мельче, иначе столбцы сливаются
 

@@ -21,7 +21,7 @@ internal static class ClientUpdate
 
     private static async Task Request(TcpClient tcp, string host, string type, CancellationToken token)
     {
-        await tcp.ConnectAsync(host, 7788, token);
+        await tcp.ConnectAsync(host, Protocol.DefaultPort, token);
         await tcp.GetStream().WriteAsync(Encoding.UTF8.GetBytes($"{{\"t\":\"{type}\"}}\n"), token);
     }
 

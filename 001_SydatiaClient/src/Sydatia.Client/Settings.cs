@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Sydatia.Core;
 
 namespace Sydatia.Client;
 
@@ -11,8 +12,8 @@ internal sealed class Settings
     public double Volume { get; set; } = 0.7;
     public bool MusicMuted { get; set; }
     public double MusicVolume { get; set; } = 0.07;
-    public int Avatar { get; set; } = Random.Shared.Next(16);
-    public int Color { get; set; } = Random.Shared.Next(8);
+    public int Avatar { get; set; } = Random.Shared.Next(Protocol.AvatarCount);
+    public int Color { get; set; } = Random.Shared.Next(Protocol.ColorCount);
     public string Game { get; set; } = "durak";
     public int Option { get; set; }
     public bool PokerBb { get; set; }

@@ -163,7 +163,7 @@ internal static class Sound
         clips = loaded;
     }
 
-    private static float[] Decode(System.IO.Stream s)
+    private static float[] Decode(Stream s)
     {
         using WaveFileReader w = new(s);
         if (w.WaveFormat.SampleRate != Rate) throw new InvalidDataException($"{w.WaveFormat.SampleRate} Гц, нужно {Rate}");

@@ -95,7 +95,7 @@ public sealed class AnagramBoard : SoloBoard
         Effect = used ? null : new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 8, ShadowDepth = 3, Opacity = 0.45 },
         Child = new System.Windows.Controls.TextBlock { Text = char.ToUpperInvariant(c).ToString(),
             FontSize = t * 0.52, FontWeight = FontWeights.Bold, Foreground = Ink,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
     };
 
     protected override void Draw()

@@ -86,11 +86,11 @@ public sealed class DebercBoard : Board
             sp.Place(x, y, angle, scale);
         }
 
-        for (int d2 = 0; d2 < n - 1; d2++)
+        for (int other = 0; other < n - 1; other++)
         {
-            int seat = (s.You + 1 + d2) % n;
+            int seat = (s.You + 1 + other) % n;
             int count = v.Counts[seat];
-            double x = n == 2 ? cx : w * (d2 == 0 ? 0.23 : 0.77);
+            double x = n == 2 ? cx : w * (other == 0 ? 0.23 : 0.77);
             var rail = Table.PokerRail;
             double y = rail.Top + (n == 2 ? 40 : 132);
             const double scale = 0.9;
@@ -108,13 +108,13 @@ public sealed class DebercBoard : Board
         double meY = h - 46 - me.DesiredSize.Height;
         Put(labels, me, cx, meY, 0.5, 0);
         var hand = v.Hand.OrderBy(c => c.Suit == v.Trump).ThenBy(c => c.Suit).ThenByDescending(c => c.Rank).ToArray();
-        double o2 = Math.Min(75, w * 0.62 / Math.Max(1, hand.Length));
+        double spread = Math.Min(75, w * 0.62 / Math.Max(1, hand.Length));
         for (int j = 0; j < hand.Length; j++)
         {
             var c = hand[j];
             double off = j - (hand.Length - 1) / 2.0;
             bool playable = v.Legal.Contains(c);
-            put("hand" + c, c, cx + off * o2, meY + 28 - 62 + off * off, off * 4, 1, 200 + j, playable,
+            put("hand" + c, c, cx + off * spread, meY + 28 - 62 + off * off, off * 4, 1, 200 + j, playable,
                 v.Phase == DebercPhase.Play && v.Turn == s.You && !playable);
         }
         bool buy = v.Phase is DebercPhase.Upcard or DebercPhase.Suit;

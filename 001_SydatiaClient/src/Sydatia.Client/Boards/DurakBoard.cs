@@ -276,7 +276,7 @@ public sealed class DurakBoard : Board
                 across * Math.Min(3.5, 30.0 / cw), 1, 200 + i, true, pt)
             {
                 Click = mine ? () => HandClick(pt) : null,
-                Drop = mine ? pt2 => DropCard(pt, pt2) : null,
+                Drop = mine ? at => DropCard(pt, at) : null,
                 Hover = mine,
                 Dim = myPhase && !mine,
                 Selected = selected == pt
@@ -381,7 +381,7 @@ public sealed class DurakBoard : Board
             {
                 isNew.Add(k);
                 sp.Place(deckPt.X, deckPt.Y, 90, 1);
-                var at = (first ? n * 6 * DealStep : 0) + DrawStep;
+                var at = (first ? n * DurakGame.HandSize * DealStep : 0) + DrawStep;
                 sp.MoveTo(t.X, t.Y, t.A, t.S, at, MoveMs, null);
                 sp.FlipTo(true, at + DealStep, 110);
             }

@@ -155,7 +155,7 @@ public sealed class GoBoard : Board
         // stones
         var dead = gv.Dead.ToHashSet();
         bool scoring = gv.Area.Length > 0;
-        double st_ = S * 0.94;
+        double stoneSize = S * 0.94;
         for (int i = 0; i < gv.Cells.Length; i++)
         {
             int c = gv.Cells[i];
@@ -167,10 +167,10 @@ public sealed class GoBoard : Board
         }
         if (gv.Last >= 0 && !gv.Scoring && gv.Cells[gv.Last] != 0)
         {
-            var mark = new Ellipse { Width = st_ * 0.42, Height = st_ * 0.42,
+            var mark = new Ellipse { Width = stoneSize * 0.42, Height = stoneSize * 0.42,
                 Stroke = gv.Cells[gv.Last] == BlackColor ? Brushes.White : Brushes.Black, StrokeThickness = Math.Max(1.5, S * 0.07), IsHitTestVisible = false };
-            Canvas.SetLeft(mark, ox + gv.Last % n * S - st_ * 0.21);
-            Canvas.SetTop(mark, oy + gv.Last / n * S - st_ * 0.21);
+            Canvas.SetLeft(mark, ox + gv.Last % n * S - stoneSize * 0.21);
+            Canvas.SetTop(mark, oy + gv.Last / n * S - stoneSize * 0.21);
             layer.Children.Add(mark);
         }
 

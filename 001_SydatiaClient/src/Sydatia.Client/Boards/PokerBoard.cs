@@ -227,7 +227,7 @@ public sealed class PokerBoard : Board
     // Часы хода: досчитываем сами между снимками с сервера.
     void ShowClock()
     {
-        if (st is not { } s || v is not { } pv) return;
+        if (st is null || v is not { } pv) return;
         labels.Children.Remove(clockBox);
         int left = pv.Paused ? pv.ResumeIn : pv.TimeLeft;
         if ((left < 0 && !pv.Paused) || W < 50) return;

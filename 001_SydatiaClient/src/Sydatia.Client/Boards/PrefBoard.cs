@@ -248,7 +248,7 @@ namespace Sydatia.Client.Boards
                 for (int i = 0; i < on; i++)
                 {
                     double d = i - (on - 1) / 2.0;
-                    tgt[$"o{j}_{i}"] = new(hold[j].X + d * ov, hold[j].Y, d * 10.0 / Math.Max(1, on - 1), 0.9, 50 + i, false, null);
+                    tgt[$"o{j}_{i}"] = new(hold[j].X + d * ov, hold[j].Y, d * 10.0 / Math.Max(1, on - 1), OppScale, 50 + i, false, null);
                 }
             }
 
@@ -305,7 +305,7 @@ namespace Sydatia.Client.Boards
             }
             if (fresh && p is not null)
                 Table.SweepLater(SpriteLayer, () => sprites.Values.Select(x => (UIElement)x.Root), lateral + 2000);
-            int newI = 0;
+            int appeared = 0;
             foreach (var (id, t) in tgt)
             {
                 if (!sprites.TryGetValue(id, out var sp))
@@ -317,9 +317,9 @@ namespace Sydatia.Client.Boards
                     if (fresh && (dealt || id.StartsWith('o') || id.StartsWith("pk")))
                     {
                         sp.Place(center.X, center.Y, 90, 0.8);
-                        int delay = lateral + newI++ * 45;
+                        int delay = lateral + appeared++ * 45;
                         sp.FadeIn(delay, 60);
-                        Panel.SetZIndex(sp.Root, 600 + newI);
+                        Panel.SetZIndex(sp.Root, 600 + appeared);
                         sp.MoveTo(t.X, t.Y, t.A, t.S, delay, MoveMs, () => Panel.SetZIndex(sp.Root, t.Z));
                         if (dealt) sp.FlipTo(true, delay + 140, 110);
                         Sound.PlayLater(Sfx.CardDeal, delay);
@@ -335,7 +335,7 @@ namespace Sydatia.Client.Boards
                 }
             }
 
-            int turn = lateral + newI * 45 + MoveMs;
+            int turn = lateral + appeared * 45 + MoveMs;
             foreach (var (id, t) in tgt)
             {
                 var sp = sprites[id];

@@ -45,7 +45,7 @@ internal sealed class RiverTurn : Canvas
 
         var view = new Viewport3D { Width = 168, Height = 204, Camera = new OrthographicCamera(new Point3D(0, 0, 240), new Vector3D(0, 0, -1), new Vector3D(0, 1, 0), 168) };
         view.Children.Add(new ModelVisual3D { Content = scene });
-        Canvas.SetLeft(view, -40); Canvas.SetTop(view, -40);
+        Canvas.SetLeft(view, -Margin3D); Canvas.SetTop(view, -Margin3D);
         Children.Add(view);
     }
 
@@ -76,7 +76,7 @@ internal sealed class RiverTurn : Canvas
             for (int i = 0; i <= Strips; i++)
             {
                 pts.Add(new Point3D(keel, H * (.5 - along) + .26 * z, z));
-                double w = Math.Clamp((((double)i + .5) / Strips - .3 - .18 * along) * 1.9, 0, 1);
+                double w = Math.Clamp(((i + .5) / Strips - .3 - .18 * along) * 1.9, 0, 1);
                 double angle = Math.PI * (winding + (1 - winding) * w * Math.Min(progress / .48, 1) * .94);
                 keel -= 2.75 * Math.Cos(angle);
                 z += 2.75 * Math.Sin(angle);

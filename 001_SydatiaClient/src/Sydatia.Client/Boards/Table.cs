@@ -232,9 +232,9 @@ internal static class Table
             fx.Children.Add(x);
             TimeSpan t = TimeSpan.FromMilliseconds(delay + i * 50);
             TimeSpan d = TimeSpan.FromMilliseconds(dur);
-            var dL = new DoubleAnimation(a.X - 9 + ox, b.X - 9 + ox, d) { BeginTime = t, EasingFunction = ease };
-            dL.Completed += (_, _) => fx.Children.Remove(x);
-            x.BeginAnimation(Canvas.LeftProperty, dL);
+            var slide = new DoubleAnimation(a.X - 9 + ox, b.X - 9 + ox, d) { BeginTime = t, EasingFunction = ease };
+            slide.Completed += (_, _) => fx.Children.Remove(x);
+            x.BeginAnimation(Canvas.LeftProperty, slide);
             x.BeginAnimation(Canvas.TopProperty, new DoubleAnimation(a.Y - 9 + oy, b.Y - 9 + oy, d) { BeginTime = t, EasingFunction = ease });
             x.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(60)) { BeginTime = t });
         }

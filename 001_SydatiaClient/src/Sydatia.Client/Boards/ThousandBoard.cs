@@ -375,7 +375,7 @@ public sealed class ThousandBoard : Board
                     SweepTrickTo(sp, t, () =>
                     {
                         if (--sweepingCards != 0) return;
-                        if (st is { } s0 && !s0.Finished && sv is { Phase: TPhase.Play } v0 && v0.Turn == s0.You) Sound.PlayLater(Sfx.YourTurn, 0);
+                        if (st is { } latest && !latest.Finished && sv is { Phase: TPhase.Play } latestView && latestView.Turn == latest.You) Sound.PlayLater(Sfx.YourTurn, 0);
                         Snap();
                     });
                 }
@@ -431,7 +431,7 @@ public sealed class ThousandBoard : Board
         if (v.Trump is >= 0 and var trump)
         {
             var trumpPlate = Plate("КОЗЫРЬ " + Card.SuitName(trump), trump >= 2 ? "#FF8A8A" : "#FFFFFF", 24);
-            ((TextBlock)((Decorator)trumpPlate).Child).FontWeight = FontWeights.Bold;
+            ((TextBlock)trumpPlate.Child).FontWeight = FontWeights.Bold;
             Put(UiLayer, trumpPlate, center.X, center.Y - 155, 0.5, 0);
             if (marriageSeat != null)
                 trumpPlate.BeginAnimation(OpacityProperty, new DoubleAnimationUsingKeyFrames
@@ -455,13 +455,13 @@ public sealed class ThousandBoard : Board
         for (int i = 0; i < hist.Count; i++) for (int j = 0; j < 3; j++) Cell(hist[i][j].ToString(), 1 + i, j, i == hist.Count - 1, i == hist.Count - 1 ? null : Theme.Text2);
         if (hist.Count == 0) for (int j = 0; j < 3; j++) Cell("0", 1, j, fg: Theme.Text2);
         // Крестик сворачивает таблицу
-        var head2 = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+        var header = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
         var collapse = MakeButton("✕", (_, _) => { scoreOpen = false; Snap(); }, "Secondary");
         collapse.Margin = new Thickness(12, 0, 0, 0);
         DockPanel.SetDock(collapse, Dock.Right);
-        head2.Children.Add(collapse);
-        head2.Children.Add(new TextBlock { Text = $"Таблица очков · до 1000 · сдача {v.Deal}", Foreground = Theme.Text, FontSize = 16, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
-        Put(UiLayer, new Border { Background = Theme.Surface85, BorderBrush = Theme.Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Padding = new Thickness(18, 14, 18, 14), Child = new StackPanel { Children = { head2, sc } } }, center.X, 60, 0.5, 0);
+        header.Children.Add(collapse);
+        header.Children.Add(new TextBlock { Text = $"Таблица очков · до 1000 · сдача {v.Deal}", Foreground = Theme.Text, FontSize = 16, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+        Put(UiLayer, new Border { Background = Theme.Surface85, BorderBrush = Theme.Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Padding = new Thickness(18, 14, 18, 14), Child = new StackPanel { Children = { header, sc } } }, center.X, 60, 0.5, 0);
     }
 
     private static Border Plate(string text, string color, double size)
