@@ -36,7 +36,7 @@ public sealed class AnagramBoard : SoloBoard
         v = ViewOf<AnagramView>(s);
         if (old == null || old.Letters != v.Letters) { order = Enumerable.Range(0, v.Letters.Length).ToArray(); picked.Clear(); }
         if (old != null && v.Found.Count > old.Found.Count)
-        { picked.Clear(); Sound.Play(v.Found[^1].Length == 7 ? Sfx.Flourish : Sfx.Tick); }
+        { picked.Clear(); Sound.Play(v.Found[^1].Length == AnagramGame.Len ? Sfx.Flourish : Sfx.Tick); }
         Draw();
     }
 
@@ -110,12 +110,12 @@ public sealed class AnagramBoard : SoloBoard
         // 7 плиток на полке — по ширине игрового поля
         double t = Math.Min(72, (gridW - 120) / 8);
         const double gap = 10;
-        double rowX = (gridW - (7 * (t + gap) - gap)) / 2, rowY = 130;
+        double rowX = (gridW - (AnagramGame.Len * (t + gap) - gap)) / 2, rowY = 130;
 
         if (!St!.Finished)
         {
             // Сложенное слово: 7 мест, пустые — обозначают длину
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < AnagramGame.Len; i++)
             {
                 var slot = i < picked.Count
                     ? Tile(v.Letters[picked[i]], t, false)

@@ -26,7 +26,7 @@ public sealed class BattleshipBoard : Board
     private static readonly Brush MissInk = Hex("#4A6A86");
 
     private const string Letters = "АБВГДЕЖЗИК";
-    private const int Size = 10;
+    private const int Size = BattleshipGame.Size;
 
     private readonly Canvas layer;
     private readonly Canvas ui;

@@ -12,7 +12,7 @@ namespace Sydatia.Client.Boards;
 
 public sealed class BukvoedBoard : Board
 {
-    const int S = 15;
+    const int S = BukvoedGame.Size;
     const double Cell = 38;
     static readonly Brush TileBg = new SolidColorBrush(Color.FromRgb(243, 227, 191));   // buff-цвет фишки
     static readonly Brush TileNew = new SolidColorBrush(Color.FromRgb(255, 215, 122));
@@ -118,7 +118,7 @@ public sealed class BukvoedBoard : Board
     {
         if (!MyTurn || bv == null) return;
         var cells = bv.Cells.ToCharArray();
-        var stars = new bool[15 * 15];
+        var stars = new bool[S * S];
         foreach (int st in bv.Stars) stars[st] = true;
         var tiles = BukvoedGame.BestMove(cells, stars, bv.Rack.ToList(), DateTime.UtcNow.AddMilliseconds(500));
         Send(tiles == null ? new BukvoedMove { Kind = BKind.Pass } : new BukvoedMove { Kind = BKind.Place, Tiles = tiles });
@@ -204,7 +204,7 @@ public sealed class BukvoedBoard : Board
                 var (bg, label) = bonus switch
                 {
                     'T' => (TW, "×3\nслово"),
-                    'D' => (DW, cell == 112 ? "★" : "×2\nслово"),
+                    'D' => (DW, cell == BukvoedGame.Center ? "★" : "×2\nслово"),
                     't' => (TL, "×3\nбуква"),
                     'd' => (DL, "×2\nбуква"),
                     _ => (Empty, ""),
@@ -243,7 +243,7 @@ public sealed class BukvoedBoard : Board
         // Предпросмотр: какие слова получит раскладка из наброска (ошибки тоже показываем — отсюда и удобнее её чинить).
         if (pending.Count > 0)
         {
-            var move = new bool[15 * 15];
+            var move = new bool[S * S];
             foreach (int st in v.Stars) move[st] = true;
             var r = BukvoedGame.Evaluate(v.Cells.ToCharArray(), move,
                 pending.Select(x => x.tile).ToList());
@@ -275,7 +275,7 @@ public sealed class BukvoedBoard : Board
                 buttons.Children.Add(place);
                 if (pending.Count > 0) buttons.Children.Add(MakeButton("Вернуть фишки", (_, _) => { pending.Clear(); Draw(); }, "Secondary"));
                 var swapBtn = MakeButton("Обмен", (_, _) => { pending.Clear(); swapMode = true; selected = -1; Draw(); }, "Secondary");
-                swapBtn.IsEnabled = v.Bag >= 7;
+                swapBtn.IsEnabled = v.Bag >= BukvoedGame.RackSize;
                 swapBtn.ToolTip = swapBtn.IsEnabled ? "Сдать фишки в мешок и взять новые (пропуск хода)" : "В мешке меньше 7 фишек";
                 buttons.Children.Add(swapBtn);
                 buttons.Children.Add(MakeButton("Пропустить", (_, _) => Send(new BukvoedMove { Kind = BKind.Pass }), "Quiet"));

@@ -75,7 +75,7 @@ public sealed class WordDayBoard : SoloBoard
 
     void Type(char c)
     {
-        if (St is null || St.Finished || typed.Length >= 5) return;
+        if (St is null || St.Finished || typed.Length >= WordDayGame.Len) return;
         typed += c;
         Draw();
     }
@@ -90,7 +90,7 @@ public sealed class WordDayBoard : SoloBoard
     void Submit()
     {
         if (St is null || St.Finished) return;
-        if (typed.Length < 5) { Win.ShowToast("Нужно слово из 5 букв"); return; }
+        if (typed.Length < WordDayGame.Len) { Win.ShowToast("Нужно слово из 5 букв"); return; }
         Send(new WordMove { Word = typed });
     }
 
@@ -118,14 +118,14 @@ public sealed class WordDayBoard : SoloBoard
 
         const double kbH = 50, kbGap = 6;
         double gridH = H - 70 - 90 - 3 * (kbH + kbGap) - 40;
-        double cell = Math.Floor(Math.Min(66, (gridH - 40) / 6));
+        double cell = Math.Floor(Math.Min(66, (gridH - 40) / WordDayGame.Tries));
         double gap = 8;
         double gridL = (W - 5 * cell - 4 * gap) / 2, gridTop = 80;
 
         for (int r = 0; r < v.Tries; r++)
         {
             string guess = r < v.Guesses.Count ? v.Guesses[r] : (r == v.Guesses.Count && !St!.Finished) ? typed : "";
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < WordDayGame.Len; i++)
             {
                 int m = r < v.Guesses.Count ? v.Marks[r][i] : -1;
                 var tile = new Border
